@@ -168,6 +168,7 @@ namespace MELDEMEX
                 // Office wrappers, so its Result reflects whichever of those ran last.
                 Office.Excel.CleanupExcelAddins CleanupExcelAddins = new MELDEMEX.Office.Excel.CleanupExcelAddins();
                 CleanupExcelAddins.CompletedAction += new ActionBase.CompletedActionHandler(actionCompleted);
+                CleanupExcelAddins.FolderTime = _folderTime;
 
                 List<ActionBase> CleanUpExcel = new List<ActionBase>();
                 CleanUpExcel.Add(CleanupUserData);
@@ -180,6 +181,7 @@ namespace MELDEMEX
 
                 MELDEMEX.Actions.Office.PowerPoint.CleanupPowerPointAddins PowerPointCleanup = new MELDEMEX.Actions.Office.PowerPoint.CleanupPowerPointAddins();
                 PowerPointCleanup.CompletedAction += new ActionBase.CompletedActionHandler(actionCompleted);
+                PowerPointCleanup.FolderTime = _folderTime;
 
                 List<ActionBase> PPTActions = new List<ActionBase>();
                 PPTActions.Add(CleanupUserData);
@@ -190,6 +192,7 @@ namespace MELDEMEX
 
                 MELDEMEX.Actions.Office.Word.CleanupWordAddins WordCleanup = new MELDEMEX.Actions.Office.Word.CleanupWordAddins();
                 WordCleanup.CompletedAction += new ActionBase.CompletedActionHandler(actionCompleted);
+                WordCleanup.FolderTime = _folderTime;
 
                 List<ActionBase> WordActions = new List<ActionBase>();
                 WordActions.Add(CleanupUserData);
@@ -199,6 +202,7 @@ namespace MELDEMEX
 
                 MELDEMEX.Actions.Office.Outlook.CleanupOutlookAddins OutlookCleanup = new MELDEMEX.Actions.Office.Outlook.CleanupOutlookAddins();
                 OutlookCleanup.CompletedAction += new ActionBase.CompletedActionHandler(actionCompleted);
+                OutlookCleanup.FolderTime = _folderTime;
 
                 List<ActionBase> OutlookActions = new List<ActionBase>();
                 OutlookActions.Add(CleanupUserData);
@@ -1004,7 +1008,7 @@ namespace MELDEMEX
             {
                 if (WindowsTools.GetHeapSize() == 3)
                 {
-                    WindowsTools.SetHeapSize();
+                    WindowsTools.SetHeapSize(null);
                 }
             }
             catch (Exception) { }

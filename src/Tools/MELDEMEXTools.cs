@@ -130,6 +130,43 @@ namespace MELDEMEX.Tools
             }
         }
 
+        /// <summary>
+        /// Posts the fields and the stream as multipart/form-data, the stream as the file part
+        /// paramName, and returns the reply body.
+        /// </summary>
+        public static string UploadFileStream(Stream stream, string fileName, string url, string paramName, string contentType, System.Collections.Specialized.NameValueCollection nvc, System.Net.CookieContainer cookies)
+        {
+            string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
+            byte[] boundaryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
+
+            System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+            request.ContentType = "multipart/form-data; boundary=" + boundary;
+            request.Method = "POST";
+            request.CookieContainer = cookies;
+
+            using (Stream requestStream = request.GetRequestStream())
+            {
+                foreach (string key in nvc.Keys)
+                {
+                    requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
+                    byte[] field = System.Text.Encoding.UTF8.GetBytes(string.Format("Content-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}", key, nvc[key]));
+                    requestStream.Write(field, 0, field.Length);
+                }
+                requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
+                byte[] header = System.Text.Encoding.UTF8.GetBytes(string.Format("Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n", paramName, fileName, contentType));
+                requestStream.Write(header, 0, header.Length);
+                stream.CopyTo(requestStream);
+                byte[] trailer = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+                requestStream.Write(trailer, 0, trailer.Length);
+            }
+
+            using (System.Net.WebResponse response = request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
         #endregion
 
         /// <summary>

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using ProcessTools = MELDEMEX.Tools.ProcessTools;
 using MELDEMEX.Core;
 using Microsoft.Win32;
 using System.Security;

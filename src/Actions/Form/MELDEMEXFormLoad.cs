@@ -303,8 +303,8 @@ namespace MELDEMEX.Actions.Form
                 // The list is cleared first so running the load again does not duplicate entries.
                 // The third argument orders the dispatchers.
                 Program.DispatcherList.Clear();
-                Program.DispatcherList.Add(new Dispatcher("http://203.0.113.49/Dispatcher/", "A-INET", 1));
-                Program.DispatcherList.Add(new Dispatcher("http://203.0.113.50/Dispatcher/", "B-INET", 2));
+                Program.DispatcherList.Add(new Dispatcher(MELDEMEXSettings.Default.CentralDispatchers[0], "A-INET", 1));
+                Program.DispatcherList.Add(new Dispatcher(MELDEMEXSettings.Default.CentralDispatchers[1], "B-INET", 2));
                 Program.DispatcherList.Add(new Dispatcher("https://dispatcher.example/RT/", "INET", 3));
 
                 // Each entry must be host:port. A missing colon or a non-numeric port throws and

@@ -64,13 +64,13 @@ namespace MELDEMEX.Actions.Office.Excel
             // Excel to be closed.
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
             dictionary.Add("EXCEL", "Microsoft Excel");
-            Result result = WindowsTools.WaitForProhibitedProcess(base.RichLogger, dictionary);
-            ActionBase.Background.ReportProgress(30);
+            Result result = WindowsTools.WaitForProhibitedProcess(RichLogger, dictionary);
+            Background.ReportProgress(30);
             // A null result is treated as failure and returned as it is, so callers may receive
             // null.
             if (result == null || !result.Success)
             {
-                ActionBase.Background.ReportProgress(100);
+                Background.ReportProgress(100);
                 return result;
             }
             try
@@ -81,13 +81,13 @@ namespace MELDEMEX.Actions.Office.Excel
             }
             catch (SecurityException)
             {
-                ActionBase.Background.ReportProgress(100);
+                Background.ReportProgress(100);
                 result = new Result();
                 result.Success = false;
                 result.Status = "User does not have registry modification permissions.";
                 return result;
             }
-            ActionBase.Background.ReportProgress(50);
+            Background.ReportProgress(50);
             using (List<string>.Enumerator enumerator = ExcelAutoHotfix.VersionsToAutoHotfix.GetEnumerator())
             {
                 while (enumerator.MoveNext())
@@ -96,7 +96,7 @@ namespace MELDEMEX.Actions.Office.Excel
                     // Every entry in VersionsToAutoHotfix must be a key of
                     // OfficeTools.ExcelVersions, or the indexer throws partway through the loop.
                     string text = string.Format("Software\\Microsoft\\Office\\{0}\\Excel\\Options", OfficeTools.ExcelVersions[current]);
-                    base.RichLogger.Bold(string.Format("Attempting to set automation hotfix for: {0}:", current), true, TextPosition.Left);
+                    RichLogger.Bold(string.Format("Attempting to set automation hotfix for: {0}:", current), true, TextPosition.Left);
                     RegistryKey registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(text, true);
                     // The second reference lets the null check run inside the using block; a using
                     // on a null key simply disposes nothing.
@@ -105,7 +105,7 @@ namespace MELDEMEX.Actions.Office.Excel
                     {
                         if (registryKey2 == null)
                         {
-                            base.RichLogger.Warn("No such version detected.", true, TextPosition.Right);
+                            RichLogger.Warn("No such version detected.", true, TextPosition.Right);
                         }
                         else
                         {
@@ -117,24 +117,24 @@ namespace MELDEMEX.Actions.Office.Excel
                             // again.
                             if (value != null && value.ToString() == "1")
                             {
-                                base.RichLogger.Warn("Hotfix already set for this version.", true, TextPosition.Right);
+                                RichLogger.Warn("Hotfix already set for this version.", true, TextPosition.Right);
                                 b += 1;
                             }
                             else
                             {
-                                RegistryTools.SetValue(base.RichLogger, registryKey2, "QFE_Jasper", 1, RegistryValueKind.DWord);
-                                base.RichLogger.Success("Hotfix successfully set for this version.", true, TextPosition.Right);
+                                RegistryTools.SetValue(RichLogger, registryKey2, "QFE_Jasper", 1, RegistryValueKind.DWord);
+                                RichLogger.Success("Hotfix successfully set for this version.", true, TextPosition.Right);
                                 b += 1;
                             }
                         }
                     }
-                    base.RichLogger.Bold(string.Empty, true, TextPosition.Left);
+                    RichLogger.Bold(string.Empty, true, TextPosition.Left);
                 }
             }
 
-            base.RichLogger.Separator();
+            RichLogger.Separator();
 
-            ActionBase.Background.ReportProgress(100);
+            Background.ReportProgress(100);
             // Absent versions do not cause failure; if no version is found, 0 == 0 and the result
             // is still success.
             if (b == b2)

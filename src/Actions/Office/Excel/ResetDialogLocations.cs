@@ -37,7 +37,7 @@ namespace MELDEMEX.Actions.Office.Excel
         {
             // Progress reaches 100 before any deletion happens, so the bar shows complete while
             // the work is still running.
-            ActionBase.Background.ReportProgress(100);
+            Background.ReportProgress(100);
 
             int num = 0;
             while (num < this._registryKey.Length)
@@ -47,7 +47,7 @@ namespace MELDEMEX.Actions.Office.Excel
                 {
                     // The same four value names are removed from each key; the first failing key
                     // stops the loop, and later keys are left untouched.
-                    RegistryTools.DeleteValues(base.RichLogger, keyPath, new List<string>(this._keyEntries));
+                    RegistryTools.DeleteValues(RichLogger, keyPath, new List<string>(this._keyEntries));
                 }
                 catch (Exception ex) when (ex is SecurityException || ex is UnauthorizedAccessException)
                 {

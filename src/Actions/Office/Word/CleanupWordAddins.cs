@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using MELDEMEX.Core;
 
 namespace MELDEMEX.Actions.Office.Word
 {
