@@ -27,7 +27,7 @@ for arg in "$@"; do
     *) echo "unknown option: $arg" >&2; exit 2 ;;
   esac
 done
-mkdir -p "$state"
+mkdir -p "$state" "$HOME/Desktop"
 [ -f "$exe" ] || dotnet build "$top/src/MELDEMEX.csproj" -nologo -v q
 
 if [ ${#install_args[@]} -gt 0 ] || [ ! -d "$root" ]; then

@@ -96,12 +96,14 @@ namespace MELDEMEX.Core
         public static string TabOver(string stringToPad, int size)
         {
             //add text until we've reached the desired length
-            Size desired = TextRenderer.MeasureText(stringToPad, Font);
+            // Measured with a closing mark, so trailing spaces count also where the renderer
+            // leaves them out of the width (Mono); without it the loop never ends there.
+            Size desired = TextRenderer.MeasureText(stringToPad + "|", Font);
             // Pads with spaces until the rendered width reaches size pixels, then adds a tab.
             while (desired.Width < size)
             {
                 stringToPad += " ";
-                desired = TextRenderer.MeasureText(stringToPad, Font);
+                desired = TextRenderer.MeasureText(stringToPad + "|", Font);
             }
 
             return stringToPad + "\t";

@@ -12,21 +12,28 @@ namespace MELDEMEX.Tools
     /// </summary>
     class RegistryTools
     {
-        private static RegistryKey OpenKey(string keyPath, bool writable)
+        /// <summary>
+        /// The hive that the path names; subKey is the rest of the path.
+        /// </summary>
+        private static RegistryKey Hive(string keyPath, out string subKey)
         {
             int slash = keyPath.IndexOf('\\');
             string hive = (slash < 0 ? keyPath : keyPath.Substring(0, slash)).ToUpperInvariant();
-            string subKey = slash < 0 ? string.Empty : keyPath.Substring(slash + 1).Trim('\\');
-            RegistryKey root;
+            subKey = slash < 0 ? string.Empty : keyPath.Substring(slash + 1).Trim('\\');
             switch (hive)
             {
-                case "HKLM": case "HKEY_LOCAL_MACHINE": root = Registry.LocalMachine; break;
-                case "HKCU": case "HKEY_CURRENT_USER": root = Registry.CurrentUser; break;
-                case "HKCR": case "HKEY_CLASSES_ROOT": root = Registry.ClassesRoot; break;
-                case "HKU": case "HKEY_USERS": root = Registry.Users; break;
+                case "HKLM": case "HKEY_LOCAL_MACHINE": return Registry.LocalMachine;
+                case "HKCU": case "HKEY_CURRENT_USER": return Registry.CurrentUser;
+                case "HKCR": case "HKEY_CLASSES_ROOT": return Registry.ClassesRoot;
+                case "HKU": case "HKEY_USERS": return Registry.Users;
                 default: throw new ArgumentException("Unknown registry hive: " + hive);
             }
-            return subKey.Length == 0 ? root : root.OpenSubKey(subKey, writable);
+        }
+
+        private static RegistryKey OpenKey(string keyPath, bool writable)
+        {
+            string subKey;
+            return Hive(keyPath, out subKey).OpenSubKey(subKey, writable);
         }
 
         public static RegistryKey GetKey(string keyPath, bool writable)
@@ -100,9 +107,8 @@ namespace MELDEMEX.Tools
         /// </summary>
         public static void SetValue(RichTextLogger logger, string keyPath, string name, object value, RegistryValueKind kind = RegistryValueKind.String)
         {
-            int slash = keyPath.IndexOf('\\');
-            using (RegistryKey root = OpenKey(keyPath.Substring(0, slash), true))
-            using (RegistryKey key = root.CreateSubKey(keyPath.Substring(slash + 1).Trim('\\')))
+            string subKey;
+            using (RegistryKey key = Hive(keyPath, out subKey).CreateSubKey(subKey))
             {
                 SetValue(logger, key, name, value, kind);
             }
@@ -110,15 +116,16 @@ namespace MELDEMEX.Tools
 
         public static void DeleteKey(RichTextLogger logger, string keyPath)
         {
-            int slash = keyPath.LastIndexOf('\\');
-            using (RegistryKey parent = OpenKey(keyPath.Substring(0, slash), true))
+            string subKey;
+            RegistryKey hive = Hive(keyPath, out subKey);
+            using (RegistryKey key = hive.OpenSubKey(subKey))
             {
-                if (parent == null || parent.OpenSubKey(keyPath.Substring(slash + 1)) == null)
+                if (key == null)
                 {
                     return;
                 }
-                parent.DeleteSubKeyTree(keyPath.Substring(slash + 1));
             }
+            hive.DeleteSubKeyTree(subKey);
             logger.Info(string.Format("Deleted {0}", keyPath), true, TextPosition.Left);
         }
 
