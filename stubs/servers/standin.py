@@ -268,6 +268,11 @@ class Server(socketserver.ThreadingMixIn, http.server.HTTPServer):
     daemon_threads = True
     allow_reuse_address = True
 
+    def handle_error(self, request, client_address):
+        # A client that drops its connection (a cancelled data stream) is no error.
+        if not isinstance(sys.exc_info()[1], OSError):
+            super().handle_error(request, client_address)
+
 
 class TcpServer(socketserver.ThreadingMixIn, socketserver.TCPServer):
     """An AC or RT server: accepts the connection, logs it and closes it."""
