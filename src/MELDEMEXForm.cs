@@ -471,14 +471,18 @@ namespace MELDEMEX
                 }
                 else
                 {
-                    RunWrapper(QueuedWrappers[0]);
+                    // Taken off the queue before it starts: an action that ends at once (a declined
+                    // question) comes back here before RunWrapper returns.
+                    ActionWrapper next = QueuedWrappers[0];
                     QueuedWrappers.RemoveAt(0);
+                    RunWrapper(next);
                 }
             }
             else
             {
-                RunAction(QueuedActions[0]);
+                ActionBase next = QueuedActions[0];
                 QueuedActions.RemoveAt(0);
+                RunAction(next);
             }
 
         }

@@ -194,10 +194,13 @@ namespace MELDEMEX.Core
                 }
             }
 
+            // Each line is measured with a closing mark, so a line of spaces alone (a text that
+            // starts with a line break) counts also where the renderer leaves trailing spaces out
+            // of the width (Mono); without it the loop never ends there.
             while (currentSize.Width < width)
             {
                 output = " " + output;
-                currentSize = TextRenderer.MeasureText(output, font);
+                currentSize = TextRenderer.MeasureText(output.Replace(Environment.NewLine, "|" + Environment.NewLine), font);
             }
 
             //check to add new line at a specified position
@@ -242,10 +245,11 @@ namespace MELDEMEX.Core
                 }
             }
 
+            // Measured as in Align_Right.
             while (currentSize.Width < width)
             {
                 text = " " + text;
-                currentSize = TextRenderer.MeasureText(text, font);
+                currentSize = TextRenderer.MeasureText(text.Replace(Environment.NewLine, "|" + Environment.NewLine), font);
             }
 
             return (newLine ? Environment.NewLine : "") + text;

@@ -119,54 +119,70 @@ namespace MELDEMEX.Tests
         }
 
         [Theory]
-        [InlineData("Cleanup Microsoft Excel")]
-        [InlineData("Cleanup Microsoft PowerPoint")]
-        [InlineData("Cleanup Microsoft Word")]
-        [InlineData("Cleanup Microsoft Outlook")]
-        public void OfficeCleanupsRunAfterTheUserDataCleanup(string node)
+        [InlineData("Cleanup Microsoft Excel", "Excel", "Excel14.xlb")]
+        [InlineData("Cleanup Microsoft PowerPoint", "PowerPoint", "PPT14.pcb")]
+        [InlineData("Cleanup Microsoft Word", "Word", "APPDATA/Normal.dotm")]
+        [InlineData("Cleanup Microsoft Outlook", "Outlook", "outcmd.dat")]
+        public void OfficeCleanupsRunAfterTheUserDataCleanup(string node, string app, string backup)
         {
+            string options = @"HKCU\Software\Microsoft\Office\14.0\Excel\Options";
+            string log = Path.Combine(StandIns.Root, "Program", "client.log");
             using (Session session = Start())
             {
+                File.Delete(log);
                 ActionWrapper wrapper = (ActionWrapper)session.Node(node).Tag;
                 session.Call("RunWrapper", wrapper);
                 session.PumpUntil(() => session.Field<TreeView>("tvActions").Enabled, 120);
                 string console = session.Console.Text;
                 Assert.True(console.IndexOf("Cleanup CyveLia User Data") < console.IndexOf(node));
-                Assert.NotNull(wrapper[1].Result.Status);
+                Assert.True(wrapper[1].Result.Success, console);
                 Assert.Contains("No dependencies missing", console);
+                Assert.Null(RegistryTools.GetKey(@"HKCU\Software\Microsoft\Office\14.0\" + app + @"\Resiliency\DisabledItems", false));
+                string backupFolder = Path.Combine(Path.GetTempPath(), "ALVATECOfficeAddInCleanUp " + session.Field<string>("_folderTime"), app);
+                Assert.True(File.Exists(Path.Combine(backupFolder, backup)));
+                Assert.False(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", app == "Word" ? "Templates" : app, Path.GetFileName(backup))));
+                if (app == "Excel")
+                {
+                    Assert.Null(RegistryTools.GetValue(options, "OPEN1"));
+                    Assert.Contains("ANALYS32.XLL", RegistryTools.GetValue(options, "OPEN"));
+                    Assert.True(File.Exists(Path.Combine(backupFolder, "XLSTART", "Book.xlt")));
+                    session.PumpUntil(() => File.Exists(log) && File.ReadAllText(log).Contains("fdswFixExcel.exe"));
+                }
             }
         }
 
         [Fact]
         public void ExcelHotfixAsksFirstAndSetsTheHotfixOnYes()
         {
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Office", false);
-            Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\14.0\Excel\Options").Close();
+            string options = @"HKCU\Software\Microsoft\Office\14.0\Excel\Options";
             bool yes = false;
-            using (Session session = Start(answer: (form, text) => text.Contains("automation hotfix?") ? (yes ? DialogResult.Yes : DialogResult.No) : DialogResult.OK))
+            using (Session session = Start(answer: (form, text) => !text.Contains("automation hotfix?") || yes ? DialogResult.Yes : DialogResult.No))
             {
+                // Declined while it waits behind another checked action: asked once, left unset.
+                session.Node("Reset Smart Precedents\\Dependents").Checked = true;
+                session.Node("Set Excel Automation Hotfix").Checked = true;
+                session.Call("btnRunSelected_Click", null, null);
+                session.PumpUntil(() => session.Field<TreeView>("tvActions").Enabled);
+                Assert.Single(session.Dialogs, d => d.Contains("automation hotfix?"));
                 ActionBase hotfix = Action(session, "Set Excel Automation Hotfix");
-                Assert.Equal("User Cancelled", session.Run(hotfix).Status);
-                Assert.Null(RegistryTools.GetValue(@"HKCU\Software\Microsoft\Office\14.0\Excel\Options", "QFE_Jasper"));
+                Assert.Equal("User Cancelled", hotfix.Result.Status);
+                Assert.Null(RegistryTools.GetValue(options, "QFE_Jasper"));
                 yes = true;
-                Assert.True(session.Run(hotfix).Success);
-                Assert.Equal("1", RegistryTools.GetValue(@"HKCU\Software\Microsoft\Office\14.0\Excel\Options", "QFE_Jasper"));
+                Assert.Equal("Hotfix set for all detected versions.", session.Run(hotfix).Status);
+                Assert.Equal("1", RegistryTools.GetValue(options, "QFE_Jasper"));
+                Assert.Contains("Hotfix successfully set for this version.", session.Console.Text);
             }
         }
 
         [Fact]
         public void ResetDialogLocationsDeletesTheTraceFormValues()
         {
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\CyveLia\RalroMex\XLink"))
-            {
-                key.SetValue("TraceFormsTop", 10);
-                key.SetValue("Other", 1);
-            }
             using (Session session = Start())
             {
+                string[] keys = { @"HKCU\SOFTWARE\CyveLia\RalroMex\XLink", @"HKCU\SOFTWARE\CyveLia\RalroMex\FastTrackXL" };
+                Assert.All(keys, key => Assert.Contains("TraceFormsTop", RegistryTools.GetValueNames(key)));
                 Assert.True(session.Run(Action(session, "Reset Smart Precedents\\Dependents")).Success);
-                Assert.Null(RegistryTools.GetValue(@"HKCU\SOFTWARE\CyveLia\RalroMex\XLink", "TraceFormsTop"));
-                Assert.Equal("1", RegistryTools.GetValue(@"HKCU\SOFTWARE\CyveLia\RalroMex\XLink", "Other"));
+                Assert.All(keys, key => Assert.DoesNotContain(RegistryTools.GetValueNames(key), name => name.StartsWith("TraceForms")));
             }
         }
 
