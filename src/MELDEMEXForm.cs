@@ -1344,7 +1344,8 @@ namespace MELDEMEX
             // the user's selection.
             int tempStart = rtbConsole.SelectionStart;
             int tempLength = rtbConsole.SelectionLength;
-            rtbConsole.SelectAll();
+            // Select rather than SelectAll: Mono's SelectAll selects nothing in a RichTextBox.
+            rtbConsole.Select(0, rtbConsole.TextLength);
             rtbConsole.Copy();
             rtbConsole.Select(tempStart, tempLength);
         }

@@ -24,8 +24,7 @@ namespace MELDEMEX.Tools
             {
                 case "HKLM": case "HKEY_LOCAL_MACHINE": return Registry.LocalMachine;
                 case "HKCU": case "HKEY_CURRENT_USER": return Registry.CurrentUser;
-                case "HKCR": case "HKEY_CLASSES_ROOT": return Registry.ClassesRoot;
-                case "HKU": case "HKEY_USERS": return Registry.Users;
+                case "HKCR": return Registry.ClassesRoot;
                 default: throw new ArgumentException("Unknown registry hive: " + hive);
             }
         }

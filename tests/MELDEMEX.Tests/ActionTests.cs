@@ -202,8 +202,10 @@ namespace MELDEMEX.Tests
             using (Session session = Start())
             {
                 Result result = session.Run(Action(session, "Check for Dead Windows"));
+                // Mono has no user32.dll: the action ends with the error of its first call.
                 Assert.False(result.Success);
-                Assert.Equal("Unable to enumerate windows: user32.dll is not available", result.Status);
+                Assert.StartsWith("EnumWindows", result.Status);
+                Assert.Contains(result.Status, session.Console.Text);
             }
         }
 

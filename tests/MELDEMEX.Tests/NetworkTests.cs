@@ -1,13 +1,10 @@
-using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.ServiceModel;
 using System.Windows.Forms;
 using MELDEMEX.Actions.Connectivity;
 using MELDEMEX.Core;
-using MELDEMEX.Support;
 using Xunit;
 
 namespace MELDEMEX.Tests
@@ -136,22 +133,33 @@ namespace MELDEMEX.Tests
         }
 
         [Fact]
-        public void ReportingServiceRecordsTheReportedActions()
+        public void ClosingTheWindowReportsTheActionsRun()
         {
-            using (StandIns servers = new StandIns())
+            // The reporting service's host is fixed in the code: the stand-in's proxy tunnels to
+            // its https server.
+            int proxyPort = StandIns.FreePort(), https = StandIns.FreePort();
+            IWebProxy before = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + proxyPort) { Credentials = new NetworkCredential("proxyuser", "proxypass") };
+            try
             {
-                MeldemexReportingServiceClient client = new MeldemexReportingServiceClient(new WSHttpBinding(SecurityMode.None), new EndpointAddress(servers.Url("WebService/MELDEMEX/MeldemexReportingService.svc")));
-                client.ReportMELDEMEXActionTaken(new List<ActionHistoryItem>
+                using (StandIns servers = new StandIns("--proxy", proxyPort.ToString(), "--https", https.ToString(), "--cert", StandIns.Certificate()))
                 {
-                    new ActionHistoryItem { User = "USER", Serial = "SERIAL", Action = "Reset MarqueeSettings.ini", Status = true, Version = "1.0.0.0" },
-                    new ActionHistoryItem { User = "USER", Serial = "SERIAL", Action = "Upload Diagnostic", Status = false, Version = "1.0.0.0" }
-                });
-                client.LogCertificateInfo("USER", "SERIAL", true);
-                client.Close();
-                string[] reports = servers.Reports;
-                Assert.Contains(reports, r => r.Contains("\"Action\": \"Reset MarqueeSettings.ini\"") && r.Contains("\"Status\": \"true\""));
-                Assert.Contains(reports, r => r.Contains("\"Action\": \"Upload Diagnostic\"") && r.Contains("\"Status\": \"false\""));
-                Assert.Contains(reports, r => r.Contains("\"kind\": \"LogCertificateInfo\"") && r.Contains("\"result\": \"true\""));
+                    using (Session session = Start(servers))
+                    {
+                        session.Call("RunWrapper", (ActionWrapper)session.Node("Reset MarqueeSettings.ini").Tag);
+                        session.PumpUntil(() => session.Field<TreeView>("tvActions").Enabled);
+                        Assert.DoesNotContain(servers.Reports, r => r.Contains("Reset MarqueeSettings.ini"));
+                        // Under the session's own context Mono's WCF call waits for a completion
+                        // that only this (then blocked) thread would run, which the program's
+                        // Application.Run loop does not do; the window closes without it.
+                        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+                    }
+                    Assert.Contains(servers.Reports, r => r.Contains("\"Action\": \"Reset MarqueeSettings.ini\"") && r.Contains("\"Status\": \"true\"") && r.Contains("\"User\": \"USER\""));
+                }
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = before;
             }
         }
 

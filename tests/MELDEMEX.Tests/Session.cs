@@ -80,6 +80,31 @@ namespace MELDEMEX.Tests
             Assert.Equal(0, install.ExitCode);
         }
 
+        /// <summary>
+        /// The stand-in's https certificate for the host names that the code reaches, made with
+        /// openssl and trusted by Mono (cert-sync) as the start command does, in the tests' home.
+        /// </summary>
+        public static string Certificate()
+        {
+            string pem = Path.Combine(Work, "standin.pem"), crt = Path.Combine(Work, "standin.crt"), key = Path.Combine(Work, "standin.key");
+            if (!File.Exists(pem))
+            {
+                Run("openssl", string.Format("req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=MELDEMEX-tests -addext subjectAltName=DNS:support.vendor.example,DNS:www.vendor.example -keyout \"{0}\" -out \"{1}\"", key, crt));
+                Run("cert-sync", string.Format("--quiet --user \"{0}\"", crt));
+                File.WriteAllText(pem, File.ReadAllText(crt) + File.ReadAllText(key));
+            }
+            return pem;
+        }
+
+        private static void Run(string program, string arguments)
+        {
+            Process process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            process.StandardError.ReadToEndAsync();
+            process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+        }
+
         public static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);

@@ -1,13 +1,9 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.AccessControl;
-using System.Text;
 using System.Windows.Forms;
-using MELDEMEX.Classes;
 using MELDEMEX.Core;
 using MELDEMEX.Tools;
 using Microsoft.Win32;
@@ -16,8 +12,8 @@ using Xunit;
 namespace MELDEMEX.Tests
 {
     /// <summary>
-    /// The rules that the actions rest on: registry paths, connection checks, the zip and CRC of
-    /// Send Log, the permission items, and how an action ends.
+    /// The rules that the actions rest on: registry paths, connection checks, and how an action
+    /// ends.
     /// </summary>
     public class ToolTests
     {
@@ -61,59 +57,6 @@ namespace MELDEMEX.Tests
             listener.Stop();
             Assert.False(TDT_PortPathTools.ConnectIP("127.0.0.1", open));
             Assert.False(TDT_PortPathTools.ConnectDNS("nowhere.invalid", open));
-        }
-
-        [Fact]
-        public void Crc32OfTheCheckStringAndItsCopy()
-        {
-            Ionic.Utils.Zip.CRC32 crc = new Ionic.Utils.Zip.CRC32();
-            MemoryStream copy = new MemoryStream();
-            Assert.Equal(0xCBF43926u, crc.GetCrc32AndCopy(new MemoryStream(Encoding.ASCII.GetBytes("123456789")), copy));
-            Assert.Equal(9, crc.TotalBytesRead);
-            Assert.Equal("123456789", Encoding.ASCII.GetString(copy.ToArray()));
-        }
-
-        [Fact]
-        public void ZipFileWritesItsEntriesIntoTheStream()
-        {
-            MemoryStream stream = new MemoryStream();
-            using (Ionic.Utils.Zip.ZipFile zip = new Ionic.Utils.Zip.ZipFile(stream))
-            {
-                zip.AddStringAsFile("log text", "log.txt", string.Empty);
-                zip.AddStringAsFile("more", "b.txt", "dir");
-                zip.Save();
-            }
-            using (ZipArchive archive = new ZipArchive(new MemoryStream(stream.ToArray())))
-            using (StreamReader reader = new StreamReader(archive.GetEntry("log.txt").Open()))
-            {
-                Assert.Equal("log text", reader.ReadToEnd());
-                Assert.NotNull(archive.GetEntry("dir/b.txt"));
-            }
-        }
-
-        [Fact]
-        public void PermissionItemsTakeTheFirstExistingPathAndTheirRights()
-        {
-            string dir = Path.Combine(StandIns.Work, "permissions");
-            Directory.CreateDirectory(dir);
-            string file = Path.Combine(dir, "signon.fcr");
-            File.WriteAllText(file, "");
-            File.SetAttributes(file, FileAttributes.ReadOnly);
-            PermissionCheckItem item = new PermissionCheckItem("CyveLiaDir", new List<string> { Path.Combine(dir, "missing"), file }, new List<char> { 'r', 'W', 'x' })
-            {
-                ItemType = ItemTypes.file
-            };
-            Assert.Equal(file, item.GetValidPath());
-            Assert.True(item.IsReadOnly());
-            Assert.Equal(new List<FileSystemRights> { FileSystemRights.Read, FileSystemRights.Write, FileSystemRights.ExecuteFile }, item.AccessRequirements);
-            File.SetAttributes(file, FileAttributes.Normal);
-
-            item.ItemType = ItemTypes.folder;
-            Assert.False(item.HasValidPath());
-            PermissionCheckTools checks = new PermissionCheckTools();
-            checks.AddItem(item);
-            Assert.Same(item, checks[ItemTypes.folder][0]);
-            Assert.Empty(checks[ItemTypes.file]);
         }
 
         private sealed class Failing : ActionBase

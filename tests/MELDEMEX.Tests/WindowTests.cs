@@ -116,5 +116,22 @@ namespace MELDEMEX.Tests
                 Assert.Equal("", session.Console.Text);
             }
         }
+
+        [Fact]
+        public void CopyLogPutsTheWholeConsoleOnTheClipboardAndKeepsTheSelection()
+        {
+            StandIns.Install();
+            using (Session session = new Session())
+            {
+                Clipboard.Clear();
+                Button copyLog = session.Field<Button>("btnCopyLog");
+                copyLog.PerformClick();
+                Assert.Equal(session.Console.Text, Clipboard.GetText());
+                session.Console.Select(3, 5);
+                copyLog.PerformClick();
+                Assert.Equal(3, session.Console.SelectionStart);
+                Assert.Equal(5, session.Console.SelectionLength);
+            }
+        }
     }
 }

@@ -26,18 +26,7 @@ namespace MELDEMEX.Actions.Computer
         protected override Result perform(DoWorkEventArgs e)
         {
             RichLogger.Bold("Checking for windows that are not responding...", true, TextPosition.Left);
-            DeadWindowResult dead;
-            try
-            {
-                dead = DeadWindowDetector.DetectDeadWindows(Timeout);
-            }
-            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
-            {
-                string message = "Unable to enumerate windows: user32.dll is not available";
-                RichLogger.Error(message, true, TextPosition.Right);
-                Background.ReportProgress(100);
-                return new Result { Success = false, Status = message };
-            }
+            DeadWindowResult dead = DeadWindowDetector.DetectDeadWindows(Timeout);
             Background.ReportProgress(80);
 
             if (dead.processIds.Count == 0)
