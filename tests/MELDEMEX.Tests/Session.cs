@@ -90,9 +90,9 @@ namespace MELDEMEX.Tests
             if (!File.Exists(pem))
             {
                 Run("openssl", string.Format("req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=MELDEMEX-tests -addext subjectAltName=DNS:support.vendor.example,DNS:www.vendor.example -keyout \"{0}\" -out \"{1}\"", key, crt));
-                Run("cert-sync", string.Format("--quiet --user \"{0}\"", crt));
                 File.WriteAllText(pem, File.ReadAllText(crt) + File.ReadAllText(key));
             }
+            Run("cert-sync", string.Format("--quiet --user \"{0}\"", crt));
             return pem;
         }
 
