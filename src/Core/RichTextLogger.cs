@@ -194,13 +194,10 @@ namespace MELDEMEX.Core
                 }
             }
 
-            // Each line is measured with a closing mark, so a line of spaces alone (a text that
-            // starts with a line break) counts also where the renderer leaves trailing spaces out
-            // of the width (Mono); without it the loop never ends there.
             while (currentSize.Width < width)
             {
                 output = " " + output;
-                currentSize = TextRenderer.MeasureText(output.Replace(Environment.NewLine, "|" + Environment.NewLine), font);
+                currentSize = MeasureLines(output, font);
             }
 
             //check to add new line at a specified position
@@ -245,14 +242,23 @@ namespace MELDEMEX.Core
                 }
             }
 
-            // Measured as in Align_Right.
             while (currentSize.Width < width)
             {
                 text = " " + text;
-                currentSize = TextRenderer.MeasureText(text.Replace(Environment.NewLine, "|" + Environment.NewLine), font);
+                currentSize = MeasureLines(text, font);
             }
 
             return (newLine ? Environment.NewLine : "") + text;
+        }
+
+        /// <summary>
+        /// Measures each line with a closing mark, so a line of spaces alone (a text that starts
+        /// with a line break) counts also where the renderer leaves trailing spaces out of the
+        /// width (Mono); without it the padding loops above never end there.
+        /// </summary>
+        private static Size MeasureLines(string text, Font font)
+        {
+            return TextRenderer.MeasureText(text.Replace(Environment.NewLine, "|" + Environment.NewLine), font);
         }
 
         /// <summary>

@@ -74,10 +74,7 @@ namespace MELDEMEX.Tests
         /// </summary>
         public static void Install(params string[] options)
         {
-            Process install = Process.Start(new ProcessStartInfo("bash", string.Format("\"{0}/stubs/client/install.sh\" \"{1}\" {2}", Top, Root, string.Join(" ", options))) { UseShellExecute = false, RedirectStandardOutput = true });
-            install.StandardOutput.ReadToEnd();
-            install.WaitForExit();
-            Assert.Equal(0, install.ExitCode);
+            Run("bash", string.Format("\"{0}/stubs/client/install.sh\" \"{1}\" {2}", Top, Root, string.Join(" ", options)));
         }
 
         /// <summary>
