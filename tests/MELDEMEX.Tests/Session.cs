@@ -39,7 +39,9 @@ namespace MELDEMEX.Tests
                 "\"{0}/stubs/servers/standin.py\" --state \"{1}\" --http {2} --dispatchers {3},{4} --ac {5} --ac-host 127.0.0.1 --rt {6} --lifetime 300 {7}",
                 Top, State, Http, Dispatcher1, Dispatcher2, Ac, Rt, string.Join(" ", options)))
             { UseShellExecute = false, RedirectStandardOutput = true });
-            while (_server.StandardOutput.ReadLine() != "ready") { }
+            string line;
+            // A stand-in that could not start (a port taken) fails the test instead of hanging it.
+            while ((line = _server.StandardOutput.ReadLine()) != "ready") Assert.NotNull(line);
         }
 
         public string Url(string path) => string.Format("http://127.0.0.1:{0}/{1}", Http, path);
