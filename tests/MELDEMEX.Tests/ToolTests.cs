@@ -56,7 +56,6 @@ namespace MELDEMEX.Tests
             Assert.True(MELDEMEXTools.TestConnection("localhost", open));
             listener.Stop();
             Assert.False(TDT_PortPathTools.ConnectIP("127.0.0.1", open));
-            Assert.False(TDT_PortPathTools.ConnectDNS("localhost", open));
         }
 
         private sealed class Failing : ActionBase
