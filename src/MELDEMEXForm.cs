@@ -333,7 +333,7 @@ namespace MELDEMEX
         {
             ActionWrapper wrapper = new ActionWrapper();
             wrapper.Add(actionBase);
-            TreeNode actionNode = topTreeNode.Nodes.Add(actionBase.Name);
+            TreeNode actionNode = topTreeNode.Nodes.Add(actionBase.Name, actionBase.Name);
             actionNode.Tag = wrapper;
         }
 
@@ -351,7 +351,7 @@ namespace MELDEMEX
 
             wrapper.referenceIndex = referenceIndex;
 
-            TreeNode wrapperNode = topTreeNode.Nodes.Add(actionBases[referenceIndex].Name);
+            TreeNode wrapperNode = topTreeNode.Nodes.Add(actionBases[referenceIndex].Name, actionBases[referenceIndex].Name);
             wrapperNode.Tag = wrapper;
         }
 
@@ -574,13 +574,14 @@ namespace MELDEMEX
         #region TreeView Events
 
         /// <summary>
-        /// Counts checked, enabled leaves currently shown in tvActions, which may be search clones.
-        /// Nodes whose Tag is not an ActionWrapper are skipped by the empty catch.
+        /// Counts checked, enabled leaves of InitialTree, which the run button reads; a search's
+        /// clones are synced into it. Nodes whose Tag is not an ActionWrapper are skipped by the
+        /// empty catch.
         /// </summary>
         public int CountCheckedNodes()
         {
             int testCount = 0;
-            foreach (TreeNode node in tvActions.Nodes)
+            foreach (TreeNode node in InitialTree)
             {
                 foreach (TreeNode subNode in node.Nodes)
                 {
@@ -673,6 +674,13 @@ namespace MELDEMEX
         private void tvActions_AfterCheck(object sender, TreeViewEventArgs e)
         {
             TreeNode node = e.Node;
+            // When a search is shown, the node is a clone, so the change is copied to the matching
+            // InitialTree node that the run button reads.
+            if (FilteredTree != null)
+            {
+                UpdateInitialTree(node);
+            }
+
             // Set by MouseDown, so only a user click on a checkbox also selects the node. Checks
             // made from code do not change the selection.
             if (ShowNextSelectedDescription)
@@ -712,13 +720,6 @@ namespace MELDEMEX
             if (tag == null || !tag.AllowSelectAllChildren)
             {
                 return;
-            }
-
-            // When a search is shown, the node is a clone, so the change is copied to the matching
-            // InitialTree node that the run button reads.
-            if (FilteredTree != null)
-            {
-                UpdateInitialTree(node);
             }
 
             tvActions.BeginUpdate();
@@ -774,7 +775,8 @@ namespace MELDEMEX
         }
 
         /// <summary>
-        /// Matches InitialTree leaves to the clicked clone by TreeNode.Name.
+        /// Matches InitialTree leaves to the clicked clone by TreeNode.Name, the action name that
+        /// loadAction and loadActions give each leaf.
         /// </summary>
         private void UpdateInitialTree(TreeNode ClickedNode)
         {
@@ -825,8 +827,8 @@ namespace MELDEMEX
             {
                 tvActions.BeginUpdate();
                 tvActions.Nodes.Clear();
-                // Each time the text contains "hidden", another section node is appended to
-                // InitialTree. The search box itself then shows nothing.
+                // The first time the text contains "hidden", the section node is appended to
+                // InitialTree; later times show the same node.
                 obfuscateResetOnlineComponents();
                 tvActions.EndUpdate();
                 return;
@@ -877,17 +879,23 @@ namespace MELDEMEX
 
         /// <summary>
         /// Builds a "Hidden" section holding one reset action and appends it to InitialTree, so
-        /// runs and "uncheck all" include it from then on.
+        /// runs and "uncheck all" include it from then on. Once built, it is shown again.
         /// </summary>
         private void obfuscateResetOnlineComponents()
         {
+            TreeNode built = Array.Find(InitialTree, n => n.Text == "Hidden");
+            if (built != null)
+            {
+                tvActions.Nodes.Add(built);
+                return;
+            }
             TreeNode LockBoxNode = tvActions.Nodes.Add("Hidden");
 
             MELDEMEX.Actions.CyveLia.ResetOnlineComponents ResetOnlineComp = new MELDEMEX.Actions.CyveLia.ResetOnlineComponents();
             ResetOnlineComp.CompletedAction += new ActionBase.CompletedActionHandler(actionCompleted);
             ActionWrapper wrapper = new ActionWrapper();
             wrapper.Add(ResetOnlineComp);
-            TreeNode actionNode = LockBoxNode.Nodes.Add(ResetOnlineComp.Name);
+            TreeNode actionNode = LockBoxNode.Nodes.Add(ResetOnlineComp.Name, ResetOnlineComp.Name);
             actionNode.Tag = wrapper;
 
             TreeNode[] tempNodes = new TreeNode[InitialTree.Length + 1];
@@ -1247,8 +1255,12 @@ namespace MELDEMEX
             try
             {
                 HttpWebRequest http = (HttpWebRequest)WebRequest.Create(@"http://www.vendor.example");
-                http.GetResponse();
+                http.GetResponse().Close();
                 networkAuthenticated = true;
+            }
+            catch (WebException e)
+            {
+                if (e.Response != null) e.Response.Close();
             }
             catch (Exception)
             {
@@ -1283,7 +1295,7 @@ namespace MELDEMEX
                     }
 
                     // make a (dummy) request
-                    http.GetResponse();
+                    http.GetResponse().Close();
                     networkAuthenticated = true;
                 }
                 catch (WebException e)
@@ -1295,6 +1307,7 @@ namespace MELDEMEX
                     {
                         networkAuthenticated = true;
                     }
+                    if (response != null) response.Close();
                 }
                 catch (Exception)
                 {
@@ -1527,6 +1540,7 @@ namespace MELDEMEX
 
                 MeldemexReportingServiceClient client = new MeldemexReportingServiceClient(binding, endpointAddress);
                 client.ReportMELDEMEXActionTaken(Items);
+                client.Close();
             }
             catch { }
             ActionHistory.Clear();

@@ -57,7 +57,7 @@ text = re.sub(r'(<setting name="CentralDispatchers"[^>]*>\s*<value>\s*<ArrayOfSt
 open(path, "w").write(text)
 PY
 
-python3 "$top/stubs/servers/standin.py" --state "$state/server" --cert "$state/standin.pem" "${server_args[@]}" > "$state/server.out" 2>&1 &
+python3 "$top/stubs/servers/standin.py" --state "$state/server" --cert "$state/standin.pem" --resolver 127.0.0.1 "${server_args[@]}" > "$state/server.out" 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 for _ in $(seq 50); do grep -q ready "$state/server.out" 2>/dev/null && break; sleep 0.1; done

@@ -136,22 +136,25 @@ namespace MELDEMEX.Classes
             }
             try
             {
-                // Access to another process's details can throw, for example on MainModule. Such
-                // windows are skipped silently by the empty catch.
+                // Access to another process's details can throw. A process whose MainModule cannot
+                // be read (elevated or protected) is still listed, without its module; other
+                // failures skip the window silently by the empty catch.
                 using (Process p = Process.GetProcessById((int)pId))
                 {
-                    FileVersionInfo versionInfo = (p.MainModule != null) ? FileVersionInfo.GetVersionInfo(p.MainModule.FileName) : null;
+                    ProcessModule mainModule = null;
+                    try { mainModule = p.MainModule; } catch (Exception) { }
+                    FileVersionInfo versionInfo = (mainModule != null) ? FileVersionInfo.GetVersionInfo(mainModule.FileName) : null;
 
                     ProcessInformation info = new ProcessInformation()
                     {
                         WindowTitle = (!String.IsNullOrEmpty(p.MainWindowTitle)) ? p.MainWindowTitle : "<no title>",
                         WindowText = getWindowText((IntPtr)hwnd),
                         ClassName = getClassName((IntPtr)hwnd),
-                        ProcessFile = (p.MainModule != null) ? p.MainModule.FileName : "<no base module>",
+                        ProcessFile = (mainModule != null) ? mainModule.FileName : "<no base module>",
                         ProcessName = p.ProcessName,
                         ProcessId = p.Id,
                         HWND = hwnd,
-                        MainModuleName = (p.MainModule != null) ? p.MainModule.ModuleName : "<no base module>",
+                        MainModuleName = (mainModule != null) ? mainModule.ModuleName : "<no base module>",
                         MainModuleDescription = (versionInfo != null) ? versionInfo.FileDescription : "<no base module>",
                         MainModuleCompanyName = (versionInfo != null) ? versionInfo.CompanyName : "<no base module>"
                     };

@@ -101,7 +101,10 @@ namespace MELDEMEX.Classes
                     failedList.Add(dispatcher);
                     string errorText = "Connection failed";
                     if (error != null)
+                    {
                         errorText += " (" + error.StatusCode + " " + error.StatusDescription + ")";
+                        error.Close();
+                    }
                     logger.Error(errorText);
                 }
                 catch (System.Exception ex)

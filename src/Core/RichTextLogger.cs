@@ -175,7 +175,7 @@ namespace MELDEMEX.Core
             int width = Width - spaceSize.Width - 10;
 
             //NOTE: do when lines are greater than zero.
-            if (!string.IsNullOrEmpty(rtb.Lines[rtb.Lines.Length-1]))
+            if (rtb.Lines.Length > 0 && !string.IsNullOrEmpty(rtb.Lines[rtb.Lines.Length-1]))
             {
                 //get the style used so far
                 rtb.SelectionStart = rtb.Text.Length-1;
@@ -200,6 +200,7 @@ namespace MELDEMEX.Core
                 currentSize = MeasureLines(output, font);
             }
 
+            font.Dispose();
             //check to add new line at a specified position
             return (newLine ? Environment.NewLine : "") + output;
         }
@@ -223,7 +224,7 @@ namespace MELDEMEX.Core
             int width = (Width - spaceSize.Width + chunkSize.Width) / 2;
 
             //NOTE: do when lines are greater than zero.
-            if (!string.IsNullOrEmpty(rtb.Lines[rtb.Lines.Length-1]))
+            if (rtb.Lines.Length > 0 && !string.IsNullOrEmpty(rtb.Lines[rtb.Lines.Length-1]))
             {
                 //get the style used so far
                 rtb.SelectionStart = rtb.Text.Length-1;
@@ -248,6 +249,7 @@ namespace MELDEMEX.Core
                 currentSize = MeasureLines(text, font);
             }
 
+            font.Dispose();
             return (newLine ? Environment.NewLine : "") + text;
         }
 

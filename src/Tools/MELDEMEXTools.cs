@@ -84,6 +84,24 @@ namespace MELDEMEX.Tools
         }
 
         /// <summary>
+        /// The first node at path whose start_version and end_version (major.minor; a missing or
+        /// empty bound is open) take in the version's major.minor, compared as versions, so 2012.10
+        /// comes after 2012.9.
+        /// </summary>
+        public static XmlNode SelectForVersion(XmlDocument doc, string path, Version version)
+        {
+            Version majorMinor = new Version(version.ToString(2));
+            foreach (XmlNode node in doc.SelectNodes(path))
+            {
+                string start = node.Attributes["start_version"] == null ? "" : node.Attributes["start_version"].Value;
+                string end = node.Attributes["end_version"] == null ? "" : node.Attributes["end_version"].Value;
+                if ((start == "" || new Version(start) <= majorMinor) && (end == "" || new Version(end) >= majorMinor))
+                    return node;
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Loads the permissions as an XmlDocument
         /// </summary>
         /// <returns>XML document</returns>

@@ -21,8 +21,8 @@ namespace MELDEMEX.Tools
                 // other adapter. It throws outside the try if there are no addresses.
                 String from_IP = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).AddressList[0].ToString();
                 // DispatcherIP must already end in a path separator, because the page name is
-                // appended directly. Username and serial are not URL-encoded.
-                String address = passed[0].DispatcherIP + "RequestServerXML.aspx?UserName=" + Program.Variables["USERNAME"] + "&SerialNo=" + Program.Variables["SERIAL"] + "&IP=" + from_IP;
+                // appended directly. Username and serial are URL-encoded.
+                String address = passed[0].DispatcherIP + "RequestServerXML.aspx?UserName=" + Uri.EscapeDataString(Program.Variables["USERNAME"]) + "&SerialNo=" + Uri.EscapeDataString(Program.Variables["SERIAL"]) + "&IP=" + from_IP;
                 String msg = Environment.NewLine + "Attempting to get list of " + MELDEMEXTools.GetLocaleString("MarqueeAdjective") + " Servers";
                 logger.Bold(msg, true, MELDEMEX.Core.TextPosition.Left);
 

@@ -178,9 +178,9 @@ namespace MELDEMEX.Tools
 
             string templatesInCacheDir = System.IO.Path.Combine(cacheDirectory, "OfficeIntegration");
             DateTime fileTime = DateTime.Now;
-            // "hh" is the 12-hour clock, so 14:05 and 02:05 both give "yyyyMMdd-0205". Two runs
-            // within the same minute share this cache folder.
-            string folderTime2 = fileTime.ToString("yyyyMMdd-hhmm");
+            // "HH" is the 24-hour clock, so 14:05 gives "yyyyMMdd-1405". Two runs within the same
+            // minute share this cache folder.
+            string folderTime2 = fileTime.ToString("yyyyMMdd-HHmm");
             templatesInCacheDir = System.IO.Path.Combine(templatesInCacheDir, folderTime2);
             if (!System.IO.Directory.Exists(templatesInCacheDir))
                 System.IO.Directory.CreateDirectory(templatesInCacheDir);
@@ -269,9 +269,9 @@ namespace MELDEMEX.Tools
                         // absent.
                         System.IO.File.Delete(System.IO.Path.Combine(backupFolderName, file.Name));
                         // The cache copy is made before the move, so a copy is kept even if the
-                        // move fails. File.Copy does not overwrite, so a same-named file already
-                        // in the cache folder makes it throw, and the catch below reports failure.
-                        System.IO.File.Copy(System.IO.Path.Combine(templatesDirectory, file.Name), System.IO.Path.Combine(templatesInCacheDir, file.Name));
+                        // move fails. A same-named copy from an earlier run in the same minute is
+                        // overwritten.
+                        System.IO.File.Copy(System.IO.Path.Combine(templatesDirectory, file.Name), System.IO.Path.Combine(templatesInCacheDir, file.Name), true);
                         System.IO.File.Move(System.IO.Path.Combine(templatesDirectory, file.Name), System.IO.Path.Combine(backupFolderName, file.Name));
                         logger.Success(String.Format("Moved {0} ({1} KB) to backup folder", file.Name, fileSize), true, TextPosition.Left);
                     }
@@ -484,8 +484,8 @@ namespace MELDEMEX.Tools
                         {
                             string message = "All " + appName + " " + filesToDeleteNames + " files have been successfully removed from: " + templatesDirectory;
                             message += System.Environment.NewLine + "They have been backed up to: " + backupFolderName;
+                            // success stays as the AppData pass left it.
                             logger.Success(message, true, TextPosition.Left);
-                            success = true;
                         }
                         else
                         {
@@ -557,14 +557,13 @@ namespace MELDEMEX.Tools
                             System.IO.File.Delete(System.IO.Path.Combine(backupFolderName, fileInfo.Name));
                             System.IO.File.Move(System.IO.Path.Combine(templatesLocation, fileInfo.Name), System.IO.Path.Combine(backupFolderName, fileInfo.Name));
                             logger.Success("Moved " + fileInfo.Name + " to " + backupFolderName, true, TextPosition.Left);
-                            success = true;
                         }
                     }
+                    // success stays as the PowerPoint folder pass left it.
                     if (!foundPPTFile)
                     {
                         message = String.Format("Files were not found in '{0}'.", templatesLocation);
                         logger.Warn(message, true, TextPosition.Left);
-                        success = true;
                     }
                 }
                 else

@@ -84,14 +84,16 @@ namespace MELDEMEX.Tools
             oPsi.UseShellExecute = false;
             oPsi.CreateNoWindow = true;
 
-            Process oProcess = Process.Start(oPsi);
-            StreamReader srOut = oProcess.StandardOutput;
-            // Output is read only after exit, so a command whose output fills the pipe buffer may
-            // not exit in 2 s and then returns empty.
-            oProcess.WaitForExit(2000);
+            using (Process oProcess = Process.Start(oPsi))
+            {
+                StreamReader srOut = oProcess.StandardOutput;
+                // Output is read only after exit, so a command whose output fills the pipe buffer
+                // may not exit in 2 s and then returns empty.
+                oProcess.WaitForExit(2000);
 
-            if (!oProcess.HasExited) return String.Empty;
-            return srOut.ReadToEnd();
+                if (!oProcess.HasExited) return String.Empty;
+                return srOut.ReadToEnd();
+            }
         }
 
         public static Version GetVersion(string appPath)
@@ -150,17 +152,18 @@ namespace MELDEMEX.Tools
                 {
                     // build query
                     string queryString = string.Concat("Select * From Win32_Process Where ProcessID = ", theprocess.Id);
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher(queryString);
-                    ManagementObjectCollection collection = searcher.Get();
-
-                    // loop over all records
-                    foreach (ManagementObject mo in collection)
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(queryString))
+                    using (ManagementObjectCollection collection = searcher.Get())
                     {
-                        // return true when owner found
-                        String[] args = new String[] { String.Empty };
-                        int returnVal = Convert.ToInt32(mo.InvokeMethod("GetOwner", args));
-                        if ((returnVal == 0) && (args[0] == SystemInformation.UserName))
-                            return true;
+                        // loop over all records
+                        foreach (ManagementObject mo in collection)
+                        {
+                            // return true when owner found
+                            String[] args = new String[] { String.Empty };
+                            int returnVal = Convert.ToInt32(mo.InvokeMethod("GetOwner", args));
+                            if ((returnVal == 0) && (args[0] == SystemInformation.UserName))
+                                return true;
+                        }
                     }
                 }
                 catch

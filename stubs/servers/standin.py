@@ -9,6 +9,9 @@ is sent:
                                        RequestDefaultConfiguration.aspx (the AC servers below as
                                        JSON), RT/DataStream.aspx (a data stream)
   AC and RT servers (--ac, --rt)       TCP listeners
+  --resolver ADDRESS                   a DNS resolver on ADDRESS:53 (UDP) that answers A queries
+                                       for ac.dispatcher.example with 127.0.0.1, and the AC module
+                                       that lists it as its resolver
   support.vendor.example (https)       CaltaLio/version.xml, the log upload URL (keeps the zip in
                                        STATE/uploads), MeldemexReportingService.svc (SOAP 1.2;
                                        each reported action is appended to STATE/reports.jsonl)
@@ -121,6 +124,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
             self.reply(400, "UserName and Serial are required")
             return
         modules = [{"name": "AC%d" % (i + 1), "host": args.ac_host, "port": port, "dns": "local"} for i, port in enumerate(args.ac)]
+        if args.resolver:
+            modules.append({"name": "AC-DNS", "host": "ac.dispatcher.example", "port": args.ac[0], "dns": "list", "dns_server_list": [args.resolver]})
         self.reply(200, json.dumps(modules), "application/json")
 
     def data_stream(self):
@@ -242,6 +247,23 @@ class ProxyHandler(http.server.BaseHTTPRequestHandler):
     do_GET = do_POST = do_HEAD = forward
 
 
+class DnsHandler(socketserver.BaseRequestHandler):
+    """Answers a DNS query: 127.0.0.1 for an A query of ac.dispatcher.example, else no such name."""
+
+    def handle(self):
+        data, sock = self.request
+        labels, i = [], 12
+        while data[i]:
+            labels.append(data[i + 1:i + 1 + data[i]].decode())
+            i += 1 + data[i]
+        name, question = ".".join(labels), data[12:i + 5]
+        log("DNS query %s from %s" % (name, self.client_address[0]))
+        known = name.lower() == "ac.dispatcher.example" and question[-4:] == b"\0\1\0\1"
+        answer = b"\xc0\x0c\0\1\0\1\0\0\0\x3c\0\4" + socket.inet_aton(BIND) if known else b""
+        header = data[:2] + (b"\x81\x80" if known else b"\x81\x83") + b"\0\1" + (b"\0\1" if known else b"\0\0") + b"\0\0\0\0"
+        sock.sendto(header + question + answer, self.client_address)
+
+
 def pipe(a, b):
     def copy(src, dst):
         try:
@@ -287,7 +309,7 @@ class TcpServer(socketserver.ThreadingMixIn, socketserver.TCPServer):
 
 
 def serve(server, name):
-    log("listening on %s:%d (%s)" % (BIND, server.server_address[1], name))
+    log("listening on %s:%d (%s)" % (server.server_address[0], server.server_address[1], name))
     threading.Thread(target=server.serve_forever, daemon=True).start()
 
 
@@ -310,6 +332,7 @@ def main():
     parser.add_argument("--refuse-uploads", action="store_true", help="answer status=0 to every upload")
     parser.add_argument("--proxy", type=int, help="port of the proxy that asks for credentials")
     parser.add_argument("--proxy-user", default="proxyuser:proxypass", help="user:password the proxy accepts")
+    parser.add_argument("--resolver", help="loopback address of a DNS resolver (port 53) for the AC module that lists it")
     parser.add_argument("--lifetime", type=float, help="seconds after which it stops by itself")
     args = parser.parse_args()
     os.makedirs(args.state, exist_ok=True)
@@ -327,6 +350,8 @@ def main():
         serve(TcpServer(port), "AC/RT server")
     if args.proxy:
         serve(Server((BIND, args.proxy), ProxyHandler), "proxy")
+    if args.resolver:
+        serve(socketserver.ThreadingUDPServer((args.resolver, 53), DnsHandler), "DNS resolver")
     print("ready", flush=True)
     try:
         threading.Event().wait(args.lifetime)

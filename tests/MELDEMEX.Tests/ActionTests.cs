@@ -52,6 +52,14 @@ namespace MELDEMEX.Tests
             {
                 Assert.Equal("Flag is currently: Disabled", Action(session, "Disable Load all RealTime Applets").Result.Status);
             }
+            // Only the line whose key is the flag is read and set.
+            File.WriteAllText(Ini, "[Marquee]\n; LoadAllWorksheets Mode loads all applets\nOldLoadAllWorksheets Mode=1\nLoadAllWorksheets Mode=10\n");
+            using (Session session = new Session())
+            {
+                Assert.Equal("Flag is currently: =10", Action(session, "Disable Load all RealTime Applets").Result.Status);
+                Assert.True(session.Run(Action(session, "Disable Load all RealTime Applets")).Success);
+                Assert.Equal(new[] { "[Marquee]", "; LoadAllWorksheets Mode loads all applets", "OldLoadAllWorksheets Mode=1", "LoadAllWorksheets Mode=0" }, File.ReadAllLines(Ini));
+            }
         }
 
         [Fact]
@@ -148,6 +156,22 @@ namespace MELDEMEX.Tests
                     Assert.True(File.Exists(Path.Combine(backupFolder, "XLSTART", "Book.xlt")));
                     session.PumpUntil(() => File.Exists(log) && File.ReadAllText(log).Contains("fdswFixExcel.exe"));
                 }
+            }
+        }
+
+        [Fact]
+        public void ExcelCleanupWithALegacyLinkAndNoSetupProgramSaysItCannotRepairExcel()
+        {
+            string legacy = Path.Combine(StandIns.Root, "ExcelConnect");
+            using (Session session = Start())
+            {
+                Directory.CreateDirectory(legacy);
+                File.WriteAllText(Path.Combine(legacy, "ExcelConnectLink.exe"), "");
+                File.Delete(Path.Combine(StandIns.Root, "Program", "fdswFixExcel.exe"));
+                Program.Variables["EC1Dir"] = legacy;
+                Result result = session.Run(((ActionWrapper)session.Node("Cleanup Microsoft Excel").Tag)[1]);
+                Assert.True(result.Success, result.Status);
+                Assert.Contains("Could NOT repair Excel", session.Console.Text);
             }
         }
 

@@ -24,11 +24,19 @@ namespace MELDEMEX.Tests
         [Fact]
         public void AcRtConnectivityReachesMainframesDispatchersAndRtServers()
         {
-            using (StandIns servers = new StandIns())
+            using (StandIns servers = new StandIns("--cert", StandIns.Certificate(), "--resolver", "127.0.0.1"))
             using (Session session = Start(servers))
             {
+                Program.Variables["SERIAL"] = "SERIAL#2";
                 Result result = session.Run(new ACRTConnectivity());
                 string console = session.Console.Text;
+                string requests = File.ReadAllText(Path.Combine(servers.State, "requests.log"));
+                // The serial reaches the dispatchers whole, and the module with a resolver list is
+                // resolved by that resolver.
+                Assert.Contains("RequestServerXML.aspx?UserName=USER&SerialNo=SERIAL%232&IP=", requests);
+                Assert.Contains("RequestRouting.aspx?UserName=USER&Serial=SERIAL%232", requests);
+                Assert.Contains("DNS query ac.dispatcher.example", requests);
+                Assert.Contains("Resolved ac.dispatcher.example to 127.0.0.1 using 127.0.0.1", console);
                 Assert.Contains(string.Format("Attempting to connect to server 127.0.0.1 at 127.0.0.1:{0}", servers.Ac), console.Replace("\n", ""));
                 Assert.Contains(string.Format("http://127.0.0.1:{0}/Dispatcher/ConnTest.htm", servers.Dispatcher2), console);
                 Assert.Contains("Successfully Connected to the Central Dispatcher and got list of Real-Time Servers:", console);

@@ -88,7 +88,7 @@ namespace MELDEMEX.Tests
             string pem = Path.Combine(Work, "standin.pem"), crt = Path.Combine(Work, "standin.crt"), key = Path.Combine(Work, "standin.key");
             if (!File.Exists(pem))
             {
-                Run("openssl", string.Format("req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=MELDEMEX-tests -addext subjectAltName=DNS:support.vendor.example,DNS:www.vendor.example -keyout \"{0}\" -out \"{1}\"", key, crt));
+                Run("openssl", string.Format("req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=MELDEMEX-tests -addext subjectAltName=DNS:dispatcher.example,DNS:support.vendor.example,DNS:www.vendor.example -keyout \"{0}\" -out \"{1}\"", key, crt));
                 File.WriteAllText(pem, File.ReadAllText(crt) + File.ReadAllText(key));
             }
             Run("cert-sync", string.Format("--quiet --user \"{0}\"", crt));

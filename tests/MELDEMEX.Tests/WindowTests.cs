@@ -70,10 +70,18 @@ namespace MELDEMEX.Tests
                 TextBox search = session.Field<TextBox>("tbSearch");
                 search.Text = "msxml";
                 Assert.Equal(new[] { "Register MSXML DLL Files" }, Sections(session));
+                // A found action that is checked is the one action that Run Checked Actions offers.
+                session.Field<TreeView>("tvActions").Nodes[0].Checked = true;
+                Assert.True(session.Field<Button>("btnRunSelected").Enabled);
+                session.Answer = (form, text) => DialogResult.No;
+                session.Call("btnRunSelected_Click", null, null);
+                Assert.Equal("The following actions are queued to run:\n    • Register MSXML DLL Files\n\nDo you wish to continue?", session.Dialogs.Single());
                 search.Text = "";
                 Assert.Equal(6, Sections(session).Length);
                 search.Text = "hidden";
+                search.Text = "hidden ";
                 search.Text = "";
+                Assert.Equal(7, Sections(session).Length);
                 Assert.Equal("Hidden", Sections(session).Last());
                 Assert.Equal("Reset OnlineComponents", session.Node("Hidden").Nodes[0].Text);
             }
@@ -114,6 +122,9 @@ namespace MELDEMEX.Tests
 
                 session.Call("btnClearLog_Click", null, null);
                 Assert.Equal("", session.Console.Text);
+                // The first message of a cleared console is aligned too.
+                Assert.EndsWith("Done", Core.RichTextLogger.Align_Right("Done", session.Console, System.Drawing.FontStyle.Bold));
+                Assert.EndsWith("Done", Core.RichTextLogger.Align_Center("Done", session.Console, System.Drawing.FontStyle.Bold));
             }
         }
 

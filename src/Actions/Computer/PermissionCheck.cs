@@ -102,7 +102,7 @@ namespace MELDEMEX.Actions.Computer
                         if (item.ItemType == ItemTypes.file && item.IsReadOnly())
                         {
                             typeString = "Read-Only, ";
-                            RichLogger.Error(typeString, true, TextPosition.Right);
+                            RichLogger.Error(typeString, false, TextPosition.Right);
                         }
                         Background.ReportProgress(40);
                         // FullControl and Modify are reported alone because they cover the

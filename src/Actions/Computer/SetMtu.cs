@@ -26,14 +26,16 @@ namespace MELDEMEX.Actions.Computer
                 {
                     foreach (string guid in interfaces.GetSubKeyNames())
                     {
-                        using (RegistryKey Key = interfaces.OpenSubKey(guid, true))
+                        using (RegistryKey Key = interfaces.OpenSubKey(guid))
                         {
                             if (Key == null || Key.GetValue("MTU") == null)
                             {
-                                // An interface without an MTU value uses the 1500 default; this
-                                // assignment overwrites any lower value seen before, so the result
-                                // depends on key order.
-                                lowestMtu = 1500;
+                                // An interface without an MTU value uses the 1500 default, which
+                                // counts only when lower than the values seen before.
+                                if (1500 < lowestMtu)
+                                {
+                                    lowestMtu = 1500;
+                                }
                             }
                             else
                             {

@@ -5,10 +5,12 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Management;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
+using DnsClient;
 using MELDEMEX.Classes;
 using MELDEMEX.Core;
 using MELDEMEX.Tools;
@@ -257,6 +259,7 @@ namespace MELDEMEX.Actions.Connectivity
                                     foreach (string a in addr.Split(','))
                                     {
                                         destinationDnsMap.Add(a.TrimStart(' '));
+                                        text = text + a.TrimStart(' ') + ", ";
                                         // Only the first address of a round-robin answer is kept,
                                         // so each resolver adds at most one address for this host.
                                         break;
@@ -268,7 +271,7 @@ namespace MELDEMEX.Actions.Connectivity
                                 else
                                 {
                                     destinationDnsMap.Add(outputReaderList[4].Substring(10));
-                                    text = "Resolved " + server.Hostname + " to " + destinationDnsMap[0] +
+                                    text = "Resolved " + server.Hostname + " to " + destinationDnsMap[destinationDnsMap.Count - 1] +
                                            " using " + dnsServer;
                                     RichLogger.Success(text, true, TextPosition.Right);
                                 }
@@ -423,9 +426,9 @@ namespace MELDEMEX.Actions.Connectivity
                 try
                 {
                     RichLogger.Custom(new ArrayList { "Attempting to connect to server " + server, FontStyle.Regular, Color.Black, false });
-                    // The dispatcher request carries the USERNAME and SERIAL variables as query
-                    // values, without URL encoding.
-                    var strurl = server + "?UserName=" + Program.Variables["USERNAME"] + "&Serial=" + Program.Variables["SERIAL"];
+                    // The dispatcher request carries the USERNAME and SERIAL variables as
+                    // URL-encoded query values.
+                    var strurl = server + "?UserName=" + Uri.EscapeDataString(Program.Variables["USERNAME"]) + "&Serial=" + Uri.EscapeDataString(Program.Variables["SERIAL"]);
                     req = (HttpWebRequest) WebRequest.Create(strurl);
                     res = (HttpWebResponse) req.GetResponse();
                     rd = new StreamReader(res.GetResponseStream());
@@ -444,6 +447,11 @@ namespace MELDEMEX.Actions.Connectivity
                 catch
                 {
                     RichLogger.Error("Connection Failed",true, TextPosition.Right);
+                }
+                finally
+                {
+                    if (rd != null) rd.Close();
+                    if (res != null) res.Close();
                 }
             }
             RichLogger.Bold(string.Empty);
@@ -534,7 +542,8 @@ namespace MELDEMEX.Actions.Connectivity
                     RichLogger.Info(text, true, TextPosition.Left);
                     try
                     {
-                        serverip = Dns.GetHostEntry(module.Host).AddressList[0].ToString();
+                        // The listed resolver itself is asked, not the system's.
+                        serverip = new LookupClient(IPAddress.Parse(dnsServer)).Query(module.Host, QueryType.A).Answers.ARecords().First().Address.ToString();
                         // Resolved addresses are collected without duplicates, so each distinct
                         // address is connected to once below.
                         if (!module.DNS_Server_Resolved_IP_List.Contains(serverip))

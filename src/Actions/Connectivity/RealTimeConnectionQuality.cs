@@ -39,8 +39,8 @@ namespace MELDEMEX.Actions.Connectivity
             // The first address of the local host is sent as the IP parameter.
             var addr = ipAddress.AddressList[0];
             var myIP = addr.ToString();
-            var CDReqStr = "RequestServerXML.aspx?UserName=" + Program.Variables["USERNAME"] + "&SerialNo=" +
-                           Program.Variables["SERIAL"] + "&IP=" + myIP;
+            var CDReqStr = "RequestServerXML.aspx?UserName=" + Uri.EscapeDataString(Program.Variables["USERNAME"]) + "&SerialNo=" +
+                           Uri.EscapeDataString(Program.Variables["SERIAL"]) + "&IP=" + myIP;
             var CDAddress = dispatcher.DispatcherIP + CDReqStr;
             StreamReader reader = null;
 
@@ -106,6 +106,11 @@ namespace MELDEMEX.Actions.Connectivity
                 result.Status = "Cannot get list of " + MELDEMEXTools.GetLocaleString("MarqueeAdjective") + " Servers";
                 result.Success = false;
                 return result;
+            }
+            finally
+            {
+                if (reader != null) reader.Close();
+                if (response != null) response.Close();
             }
 
             Background.ReportProgress(25);
@@ -188,20 +193,23 @@ namespace MELDEMEX.Actions.Connectivity
                     var buf = new byte[8192];
                     var url = MELDEMEXSettings.Default.DataURL;
                     var request = (HttpWebRequest) WebRequest.Create(url);
-                    response = (HttpWebResponse) request.GetResponse();
-
-                    // Get the stream associated with the response.
-                    var receiveStream = response.GetResponseStream();
-
-                    var read = 0;
-
-                    // Reading stops at the end of the body or on cancellation; the outer loop then
-                    // requests the URL again, so data keeps flowing until the pings are done.
-                    do
+                    // Each response is closed once read, or when a read throws.
+                    using (response = (HttpWebResponse) request.GetResponse())
                     {
-                        read = receiveStream.Read(buf, 0, buf.Length);
-                        count = count + read;
-                    } while (read > 0 && !worker.CancellationPending);
+                        // Get the stream associated with the response.
+                        var receiveStream = response.GetResponseStream();
+
+                        var read = 0;
+
+                        // Reading stops at the end of the body or on cancellation; the outer loop
+                        // then requests the URL again, so data keeps flowing until the pings are
+                        // done.
+                        do
+                        {
+                            read = receiveStream.Read(buf, 0, buf.Length);
+                            count = count + read;
+                        } while (read > 0 && !worker.CancellationPending);
+                    }
                 } while (worker.CancellationPending != true);
                 if (response != null) response.Close();
                 var endTime = DateTime.Now;
@@ -280,9 +288,9 @@ namespace MELDEMEX.Actions.Connectivity
                     if (reply.Status == IPStatus.Success)
                     {
                         sb.AppendLine("Round trip time: " + reply.RoundtripTime + "ms");
-                        // Running mean of the replies, so 20 ms then 30 ms gives (20 * 1 + 30) / 2
-                        // = 25 ms.
-                        roundTripAvg = (roundTripAvg * i + reply.RoundtripTime) / (i + 1);
+                        // Running mean of the replies only, i - lostp of them before this one, so
+                        // 20 ms, a lost ping, then 30 ms gives (20 * 1 + 30) / 2 = 25 ms.
+                        roundTripAvg = (roundTripAvg * (i - lostp) + reply.RoundtripTime) / (i - lostp + 1);
                     }
                     else if (reply.Status == IPStatus.TimedOut)
                     {
@@ -311,6 +319,7 @@ namespace MELDEMEX.Actions.Connectivity
             {
                 sb.Append("Unable to ping!");
             }
+            pingSender.Dispose();
             // The layout [text, logger] is read by index in PingComplete.
             e.Result = new ArrayList {sb.ToString(), richLogger};
         }

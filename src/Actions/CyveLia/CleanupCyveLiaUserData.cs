@@ -34,8 +34,7 @@ namespace MELDEMEX.Actions.CyveLia {
 
             // The block whose version range covers the base version, as MELDEMEXFormLoad picks its
             // diagnosis block.
-            string version = CyveLiaClientTools.GetBaseVersion().ToString(2);
-            XmlNode node = MELDEMEXTools.GetUserDataXmlDocument().SelectSingleNode("/userdata/cleanup[(@start_version<='" + version + "' or not(boolean(string(@start_version)))) and (@end_version>='" + version + "' or not(boolean(string(@end_version))))]");
+            XmlNode node = MELDEMEXTools.SelectForVersion(MELDEMEXTools.GetUserDataXmlDocument(), "/userdata/cleanup", CyveLiaClientTools.GetBaseVersion());
             if (node == null) {
                 RichLogger.Warn("No user data is listed for this version of CyveLia", true, TextPosition.Right);
                 Background.ReportProgress(100);

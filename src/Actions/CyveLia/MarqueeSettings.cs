@@ -103,19 +103,18 @@ namespace MELDEMEX.Actions.CyveLia {
                     string line;
                     while ((line = sr.ReadLine()) != null)
                     {
-                        // Flag is used as a regex pattern and matches anywhere in the line, so the
-                        // first line containing it wins, including a longer key that contains the
-                        // same text.
-                        if (Regex.IsMatch(line, Flag + ".*"))
+                        // Flag is used as a regex pattern and must be the line's key, so a longer
+                        // key, a comment or a section header that contains the same text is
+                        // skipped.
+                        if (Regex.IsMatch(line, "^" + Flag + "="))
                         {
-                            // "=1" is tested before "=0" and also matches values such as "=10",
-                            // which then read as Enabled.
-                            if (Regex.IsMatch(line, ".*=1"))
+                            // Only a value of exactly 1 or 0 reads as Enabled or Disabled; "=10"
+                            // is a string value.
+                            if (Regex.IsMatch(line, ".*=1$"))
                                 return new MarqueeSettingsFlagValue(MarqueeSettingsFlagResult.Enabled, "");
-                            if (Regex.IsMatch(line, ".*=0"))
+                            if (Regex.IsMatch(line, ".*=0$"))
                                 return new MarqueeSettingsFlagValue(MarqueeSettingsFlagResult.Disabled, "");
-                            // The kept text starts at the "=", so "Key=abc" yields "=abc"; a
-                            // matching line with no "=" throws here.
+                            // The kept text starts at the "=", so "Key=abc" yields "=abc".
                             var returnValue = line.Substring(line.IndexOf("="));
                             return new MarqueeSettingsFlagValue(MarqueeSettingsFlagResult.StringValue, returnValue);
                         }
@@ -127,7 +126,7 @@ namespace MELDEMEX.Actions.CyveLia {
         }
 
         /// <summary>
-        /// Rewrites every line matching "Flag=" and keeps all others; nothing is written when no
+        /// Rewrites every line whose key is Flag and keeps all others; nothing is written when no
         /// line matched.
         /// </summary>
         private MarqueeSettingsFlagResult SetMarqueeSettingsFlag(string newValue)
@@ -141,12 +140,12 @@ namespace MELDEMEX.Actions.CyveLia {
                     string line;
                     while ((line = sr.ReadLine()) != null)
                     {
-                        if (Regex.IsMatch(line, Flag + "=.*"))
+                        if (Regex.IsMatch(line, "^" + Flag + "=.*"))
                         {
                             replacementMade = true;
-                            // Everything after the first "Flag=" on the line is replaced, so
-                            // trailing text on that line is lost.
-                            line = Regex.Replace(line, Flag + "=.*", Flag + "=" + newValue);
+                            // Everything after "Flag=" on the line is replaced, so trailing text
+                            // on that line is lost.
+                            line = Regex.Replace(line, "^" + Flag + "=.*", Flag + "=" + newValue);
                         }
                         // Lines are rejoined with Environment.NewLine, so the written file always
                         // ends with a line break whatever the original endings were.

@@ -67,12 +67,13 @@ namespace MELDEMEX.Actions.CyveLia
         {
             RichLogger.Info("Attempting to create the CyveLia CACHE directory on your local machine...", true, TextPosition.Left);
             string cyveLiaDirSource = "";
+            RegistryKey UserSettingsKey = null, MachineSettingsKey = null;
             try{
                 CacheDir = (Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\CyveLia\\CACHE\\");
                 // Opened writable because CacheDir may be written to this key later.
-                RegistryKey UserSettingsKey = Registry.CurrentUser.OpenSubKey("Software\\CyveLia\\File Locations",true);
+                UserSettingsKey = Registry.CurrentUser.OpenSubKey("Software\\CyveLia\\File Locations",true);
                 // HKLM is only read, never written.
-                RegistryKey MachineSettingsKey = Registry.LocalMachine.OpenSubKey("Software\\CyveLia\\File Locations");
+                MachineSettingsKey = Registry.LocalMachine.OpenSubKey("Software\\CyveLia\\File Locations");
                 string CyveLiaDir = null;
 
                 // The HKCU key is created if missing, so the later write has somewhere to go.
@@ -130,6 +131,9 @@ namespace MELDEMEX.Actions.CyveLia
             }catch{
                 RichLogger.Error("Error Accessing the Registry.", true, TextPosition.Right);
                 e.Result = SetCacheFolderLocallyResult.ERROR;
+            }finally{
+                if (UserSettingsKey != null) UserSettingsKey.Close();
+                if (MachineSettingsKey != null) MachineSettingsKey.Close();
             }
         }
 
@@ -139,11 +143,12 @@ namespace MELDEMEX.Actions.CyveLia
         /// </summary>
         private void SetCacheFolderKey(object sender, DoWorkEventArgs e)
         {
+            RegistryKey UserSettingsKey = null;
             try
             {
                 // Only opened, not created. The first pass has already created this key when it
                 // was missing.
-                RegistryKey UserSettingsKey = Registry.CurrentUser.OpenSubKey("Software\\CyveLia\\File Locations",true);
+                UserSettingsKey = Registry.CurrentUser.OpenSubKey("Software\\CyveLia\\File Locations",true);
 
                 if(!CheckWritable(CacheDir) || !CheckLocal(CacheDir)){
                     RichLogger.Error("Cache Directory either not Local or not Writable.", true, TextPosition.Right);
@@ -162,6 +167,8 @@ namespace MELDEMEX.Actions.CyveLia
             }catch{
                 RichLogger.Error("Error Accessing the Registry.", true, TextPosition.Right);
                 e.Result = SetCacheFolderLocallyResult.ERROR;
+            }finally{
+                if (UserSettingsKey != null) UserSettingsKey.Close();
             }
         }
 
@@ -230,10 +237,9 @@ namespace MELDEMEX.Actions.CyveLia
         }
 
         //Verifies that the current user is allowed Write access to the given folder, creating it if needed.
-        //A matching Deny rule for the current user overrides any Allow rule.
+        //A matching Deny rule for the current user or one of the user's groups overrides any Allow rule.
         public static bool CheckWritable(string path){
-            // Only explicit rules whose account name equals the current user's are considered.
-            // Rights granted only through a group leave this false.
+            // Rules for the current user or for any group the user belongs to are considered.
             bool result = false;
             try
             {
@@ -242,11 +248,11 @@ namespace MELDEMEX.Actions.CyveLia
                     Directory.CreateDirectory(path);
                 }
                 DirectorySecurity access = Directory.GetAccessControl(path);
-                // Explicit and inherited rules are both included, resolved to account names.
-                var rules = access.GetAccessRules(true, true, typeof(System.Security.Principal.NTAccount));
+                // Explicit and inherited rules are both included, as security identifiers.
+                var rules = access.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
                 var currentUserIdentity = System.Security.Principal.WindowsIdentity.GetCurrent();
                 foreach (FileSystemAccessRule rule in rules){
-                    if (rule.IdentityReference.Value == currentUserIdentity.Name){
+                    if (rule.IdentityReference.Equals(currentUserIdentity.User) || currentUserIdentity.Groups.Contains(rule.IdentityReference)){
                         // The rule must contain every bit of Write, not just some of them.
                         if ((FileSystemRights.Write & rule.FileSystemRights) == FileSystemRights.Write){
                             if (rule.AccessControlType == AccessControlType.Allow) {
@@ -312,19 +318,22 @@ namespace MELDEMEX.Actions.CyveLia
             {
                 // In Win32_LogicalDisk, DriveType 4 selects mapped network drives.
                 SelectQuery sQuery = new SelectQuery("select name, FreeSpace from win32_logicaldisk where drivetype=4");
-                ManagementObjectSearcher mgmtObjSearcher = new ManagementObjectSearcher(sQuery);
-                string driveLetter = "";
-
-                // "C:\x" gives "C:", matching the WMI Name format. A UNC root gives a string that
-                // matches no drive name.
-                driveLetter = Path.GetPathRoot(path).Replace("\\","");
-
-                foreach (ManagementObject mgmtObj in mgmtObjSearcher.Get())
+                using (ManagementObjectSearcher mgmtObjSearcher = new ManagementObjectSearcher(sQuery))
+                using (ManagementObjectCollection drives = mgmtObjSearcher.Get())
                 {
-                    if (driveLetter.Equals(mgmtObj["name"].ToString(), StringComparison.OrdinalIgnoreCase))
+                    string driveLetter = "";
+
+                    // "C:\x" gives "C:", matching the WMI Name format. A UNC root gives a string
+                    // that matches no drive name.
+                    driveLetter = Path.GetPathRoot(path).Replace("\\","");
+
+                    foreach (ManagementObject mgmtObj in drives)
                     {
-                        status = false;
-                        break;
+                        if (driveLetter.Equals(mgmtObj["name"].ToString(), StringComparison.OrdinalIgnoreCase))
+                        {
+                            status = false;
+                            break;
+                        }
                     }
                 }
 

@@ -99,10 +99,10 @@ namespace MELDEMEX.Actions.CyveLia
             }
             finally
             {
+                Background.ReportProgress(100);
                 // Releases the process handle; the started program keeps running.
                 if (process != null)
                 {
-                    Background.ReportProgress(100);
                     process.Close();
                 }
             }

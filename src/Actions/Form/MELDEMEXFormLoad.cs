@@ -48,8 +48,7 @@ namespace MELDEMEX.Actions.Form
                 // major.minor, e.g. 7.4 matches start 7.0 and end 8.0. A missing or empty start or
                 // end bound counts as open. Only the first match is used, so overlapping ranges
                 // resolve in document order.
-                string query = "/diagnostic_config/diagnosis[(@start_version<='" + baseVersion.ToString(2) + "' or not(boolean(string(@start_version)))) and (@end_version>='" + baseVersion.ToString(2) + "' or not(boolean(string(@end_version))))]";
-                XmlNode node = doc.SelectSingleNode(query);
+                XmlNode node = MELDEMEXTools.SelectForVersion(doc, "/diagnostic_config/diagnosis", baseVersion);
 
                 XmlNode general = node.SelectSingleNode("general");
                 Program.Variables["version"] = general["version"].InnerText;
@@ -114,10 +113,11 @@ namespace MELDEMEX.Actions.Form
 
                 PermissionCheckTools checks = new PermissionCheckTools();
                 XmlDocument permissions = MELDEMEXTools.GetPermissionsXmlDocument();
-                query = "/permissionCheck/permissions[(@start_version<='" + baseVersion.ToString(2) + "' or not(boolean(string(@start_version)))) and (@end_version>='" + baseVersion.ToString(2) + "' or not(boolean(string(@end_version))))]";
-                XmlNode pNode = permissions.SelectSingleNode(query);
+                XmlNode pNode = MELDEMEXTools.SelectForVersion(permissions, "/permissionCheck/permissions", baseVersion);
                 foreach (XmlNode itemNode in pNode.ChildNodes)
                 {
+                    // Comments and text between the items carry no attributes.
+                    if (itemNode.NodeType != XmlNodeType.Element) continue;
                     string itemPath = itemNode.Attributes["source"].Value;
                     List<char> rwx = new List<char>();
                     if (itemNode.Attributes["access"] != null)
@@ -189,6 +189,7 @@ namespace MELDEMEX.Actions.Form
 
                     foreach (XmlNode file in app.ChildNodes)
                     {
+                        if (file.NodeType != XmlNodeType.Element) continue;
                         string path = Path.GetDirectoryName(file.Attributes["name"].Value);
                         string fileName = Path.GetFileName(file.Attributes["name"].Value);
 
@@ -208,9 +209,10 @@ namespace MELDEMEX.Actions.Form
                                 {
                                     // A workspace that cannot be read is only logged, and the
                                     // workspace file itself is still added below.
+                                    FileStream fileStream = null;
                                     try
                                     {
-                                        FileStream fileStream = new FileStream(Program.Variables[fileName], FileMode.Open, FileAccess.Read);
+                                        fileStream = new FileStream(Program.Variables[fileName], FileMode.Open, FileAccess.Read);
                                         StreamReader sr = new StreamReader(fileStream);
                                         string line;
                                         // Leading lines are consumed in pairs while the next
@@ -246,6 +248,10 @@ namespace MELDEMEX.Actions.Form
                                     catch (Exception ex)
                                     {
                                         _logger.Error("There was an error parsing the workspace.", ex);
+                                    }
+                                    finally
+                                    {
+                                        if (fileStream != null) fileStream.Close();
                                     }
                                 }
 

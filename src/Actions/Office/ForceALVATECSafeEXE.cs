@@ -24,7 +24,8 @@ namespace MELDEMEX.Actions.Office
                 // never had it.
                 if (setupDLLKey == null)
                     setupDLLKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\CyveLia\Setup\Dlls");
-                RegistryTools.SetValue(RichLogger, setupDLLKey, "UseALVATECSafeDLL", 0, RegistryValueKind.DWord);
+                using (setupDLLKey)
+                    RegistryTools.SetValue(RichLogger, setupDLLKey, "UseALVATECSafeDLL", 0, RegistryValueKind.DWord);
                 Background.ReportProgress(100);
                 RichLogger.Success(@"The key was set successfully", true, TextPosition.Right);
                 return new Result { Status = @"Key Set", Success = true };

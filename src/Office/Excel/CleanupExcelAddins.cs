@@ -447,14 +447,14 @@ namespace MELDEMEX.Office.Excel
                     // From base version 2009.4 on, -norunexcel is appended; for example 2009.4 and
                     // 2010.1 get it, 2009.3 does not.
                     if ((baseVersion.Major == 2009 && baseVersion.Minor >= 4) || baseVersion.Major > 2009)
-                        info.Arguments = "\"" + Path.Combine(Program.Variables["EC1Dir"], "ExcelConnectLink.exe -norunexcel") + "\"";
+                        info.Arguments = "\"" + Path.Combine(Program.Variables["EC1Dir"], "ExcelConnectLink.exe") + "\" -norunexcel";
                     else
                         info.Arguments = "\"" + Path.Combine(Program.Variables["EC1Dir"], "ExcelConnectLink.exe") + "\"";
                 }
                 // Scenario B.0) No ExcelConnectLink folder, and  ProgramDir Folder exist (Legacy, Early CyveLia-Excel Link)(Version 1)(2007.41.1-post 2009.5)
                 // Launch the program FDSXL_SETUP.EXE (EXCEL16.EXE, EXCEL15.EXE, EXCEL14.EXE, EXCEL12.EXE)
                 // And pass the full path of EXCEL.EXE (Not the Path= value in the registry) to the command line
-                else if (Program.Variables.ContainsKey("ProgramDir"))
+                else if (Program.Variables.ContainsKey("ProgramDir") && File.Exists(Path.Combine(Program.Variables["ProgramDir"], "FDSXL_SETUP.EXE")))
                 {
                     msg = Environment.NewLine + @"Found Legacy ""CyveLia-Excel Link"" at:";
                     msg += Environment.NewLine + Path.Combine(Program.Variables["ProgramDir"], "FDSXL_SETUP.EXE");
@@ -491,7 +491,7 @@ namespace MELDEMEX.Office.Excel
                     // argument.
                     info.Arguments = "\"" + excelPath + "\"";
                 }
-                // Done on ElseIf since there is nothing more to do on this problem (Means ProgramDir String is null, which is never!)
+                // Done on ElseIf since there is nothing more to do on this problem (ProgramDir is unknown, or holds no FDSXL_SETUP.EXE)
                 else
                 {
                     logger.Error("Could NOT repair Excel", true, TextPosition.Right);
