@@ -187,14 +187,13 @@ namespace MELDEMEX.Actions.Connectivity
             {
                 var start = DateTime.Now;
                 var worker = (BackgroundWorker) sender;
-                HttpWebResponse response = null;
                 do
                 {
                     var buf = new byte[8192];
                     var url = MELDEMEXSettings.Default.DataURL;
                     var request = (HttpWebRequest) WebRequest.Create(url);
                     // Each response is closed once read, or when a read throws.
-                    using (response = (HttpWebResponse) request.GetResponse())
+                    using (var response = (HttpWebResponse) request.GetResponse())
                     {
                         // Get the stream associated with the response.
                         var receiveStream = response.GetResponseStream();
@@ -211,7 +210,6 @@ namespace MELDEMEX.Actions.Connectivity
                         } while (read > 0 && !worker.CancellationPending);
                     }
                 } while (worker.CancellationPending != true);
-                if (response != null) response.Close();
                 var endTime = DateTime.Now;
                 duration = endTime - start;
                 var success = true;
