@@ -27,7 +27,7 @@ namespace MELDEMEX.Actions.Office.Excel
         {
             // Combines with any existing ConfirmRun handler, so the user prompt runs before the
             // background work starts.
-            this.ConfirmRun = (ConfirmRunDelegate)Delegate.Combine(this.ConfirmRun, new ConfirmRunDelegate(this.confirmRun));
+            this.ConfirmRun += this.confirmRun;
         }
         
         /// <summary>
@@ -58,13 +58,13 @@ namespace MELDEMEX.Actions.Office.Excel
         
         protected override Result perform(DoWorkEventArgs e)
         {
-            byte b = 0;
-            byte b2 = 0;
+            byte hotfixedVersions = 0;
+            byte detectedVersions = 0;
             // Keys are process names and values are the display names shown while waiting for
             // Excel to be closed.
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            dictionary.Add("EXCEL", "Microsoft Excel");
-            Result result = WindowsTools.WaitForProhibitedProcess(RichLogger, dictionary);
+            Dictionary<string, string> prohibitedProcesses = new Dictionary<string, string>();
+            prohibitedProcesses.Add("EXCEL", "Microsoft Excel");
+            Result result = WindowsTools.WaitForProhibitedProcess(RichLogger, prohibitedProcesses);
             Background.ReportProgress(30);
             // A null result is treated as failure and returned as it is, so callers may receive
             // null.
@@ -88,48 +88,42 @@ namespace MELDEMEX.Actions.Office.Excel
                 return result;
             }
             Background.ReportProgress(50);
-            using (List<string>.Enumerator enumerator = ExcelAutoHotfix.VersionsToAutoHotfix.GetEnumerator())
+            foreach (string version in ExcelAutoHotfix.VersionsToAutoHotfix)
             {
-                while (enumerator.MoveNext())
+                // Every entry in VersionsToAutoHotfix must be a key of
+                // OfficeTools.ExcelVersions, or the indexer throws partway through the loop.
+                string keyPath = string.Format("Software\\Microsoft\\Office\\{0}\\Excel\\Options", OfficeTools.ExcelVersions[version]);
+                RichLogger.Bold(string.Format("Attempting to set automation hotfix for: {0}:", version), true, TextPosition.Left);
+                // A using on a null key simply disposes nothing.
+                using (RegistryKey registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(keyPath, true))
                 {
-                    string current = enumerator.Current;
-                    // Every entry in VersionsToAutoHotfix must be a key of
-                    // OfficeTools.ExcelVersions, or the indexer throws partway through the loop.
-                    string text = string.Format("Software\\Microsoft\\Office\\{0}\\Excel\\Options", OfficeTools.ExcelVersions[current]);
-                    RichLogger.Bold(string.Format("Attempting to set automation hotfix for: {0}:", current), true, TextPosition.Left);
-                    RegistryKey registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(text, true);
-                    // The second reference lets the null check run inside the using block; a using
-                    // on a null key simply disposes nothing.
-                    RegistryKey registryKey2 = registryKey;
-                    using (registryKey)
+                    if (registryKey == null)
                     {
-                        if (registryKey2 == null)
+                        RichLogger.Warn("No such version detected.", true, TextPosition.Right);
+                    }
+                    else
+                    {
+                        // detectedVersions counts versions whose Options key exists and
+                        // hotfixedVersions those left with the hotfix set, so a missing version
+                        // lowers neither.
+                        detectedVersions += 1;
+                        object value = registryKey.GetValue("QFE_Jasper");
+                        // A value already equal to 1 counts as done without being written
+                        // again.
+                        if (value != null && value.ToString() == "1")
                         {
-                            RichLogger.Warn("No such version detected.", true, TextPosition.Right);
+                            RichLogger.Warn("Hotfix already set for this version.", true, TextPosition.Right);
+                            hotfixedVersions += 1;
                         }
                         else
                         {
-                            // b2 counts versions whose Options key exists and b counts those left
-                            // with the hotfix set, so a missing version lowers neither.
-                            b2 += 1;
-                            object value = registryKey2.GetValue("QFE_Jasper");
-                            // A value already equal to 1 counts as done without being written
-                            // again.
-                            if (value != null && value.ToString() == "1")
-                            {
-                                RichLogger.Warn("Hotfix already set for this version.", true, TextPosition.Right);
-                                b += 1;
-                            }
-                            else
-                            {
-                                RegistryTools.SetValue(RichLogger, registryKey2, "QFE_Jasper", 1, RegistryValueKind.DWord);
-                                RichLogger.Success("Hotfix successfully set for this version.", true, TextPosition.Right);
-                                b += 1;
-                            }
+                            RegistryTools.SetValue(RichLogger, registryKey, "QFE_Jasper", 1, RegistryValueKind.DWord);
+                            RichLogger.Success("Hotfix successfully set for this version.", true, TextPosition.Right);
+                            hotfixedVersions += 1;
                         }
                     }
-                    RichLogger.Bold(string.Empty, true, TextPosition.Left);
                 }
+                RichLogger.Bold(string.Empty, true, TextPosition.Left);
             }
 
             RichLogger.Separator();
@@ -137,7 +131,7 @@ namespace MELDEMEX.Actions.Office.Excel
             Background.ReportProgress(100);
             // Absent versions do not cause failure; if no version is found, 0 == 0 and the result
             // is still success.
-            if (b == b2)
+            if (hotfixedVersions == detectedVersions)
             {
                 result = new Result();
                 result.Success = true;
@@ -152,13 +146,14 @@ namespace MELDEMEX.Actions.Office.Excel
 
         static ExcelAutoHotfix()
         {
-            List<string> list = new List<string>();
-            list.Add("Excel 2002");
-            list.Add("Excel 2003");
-            list.Add("Excel 2007");
-            list.Add("Excel 2010");
-            list.Add("Excel 2013");
-            ExcelAutoHotfix.VersionsToAutoHotfix = list;
+            ExcelAutoHotfix.VersionsToAutoHotfix = new List<string>
+            {
+                "Excel 2002",
+                "Excel 2003",
+                "Excel 2007",
+                "Excel 2010",
+                "Excel 2013"
+            };
         }
     }
 }

@@ -19,18 +19,20 @@ namespace MELDEMEX.Actions.Office.Excel
 
         public ResetDialogLocations() : base("Reset Smart Precedents\\Dependents", "Used to delete the registry keys that determine the screen position of Smart Precedents and Dependents dialogs in Excel.  This should be used when users switch from a two screen to a single screen set-up.  It will return the dialog to the center of the screen.")
         {
-            string[] array = new string[2];
             // Paths use the HKCU abbreviation, which RegistryTools.DeleteValues is given as a
             // single path string.
-            array[0] = "HKCU\\SOFTWARE\\CyveLia\\RalroMex\\FastTrackXL";
-            array[1] = "HKCU\\SOFTWARE\\CyveLia\\RalroMex\\XLink";
-            this._registryKey = array;
-            string[] array2 = new string[4];
-            array2[0] = "TraceFormsHeight";
-            array2[1] = "TraceFormsWidth";
-            array2[2] = "TraceFormsTop";
-            array2[3] = "TraceFormsLeft";
-            this._keyEntries = array2;
+            this._registryKey = new string[]
+            {
+                "HKCU\\SOFTWARE\\CyveLia\\RalroMex\\FastTrackXL",
+                "HKCU\\SOFTWARE\\CyveLia\\RalroMex\\XLink"
+            };
+            this._keyEntries = new string[]
+            {
+                "TraceFormsHeight",
+                "TraceFormsWidth",
+                "TraceFormsTop",
+                "TraceFormsLeft"
+            };
         }
 
         protected override Result perform(DoWorkEventArgs e)
@@ -39,10 +41,8 @@ namespace MELDEMEX.Actions.Office.Excel
             // the work is still running.
             Background.ReportProgress(100);
 
-            int num = 0;
-            while (num < this._registryKey.Length)
+            foreach (string keyPath in this._registryKey)
             {
-                string keyPath = this._registryKey[num];
                 try
                 {
                     // The same four value names are removed from each key; the first failing key
@@ -67,7 +67,6 @@ namespace MELDEMEX.Actions.Office.Excel
                         Status = "Error deleting registry value."
                     };
                 }
-                num++;
             }
             return new Result
             {
