@@ -17,9 +17,9 @@ namespace MELDEMEX.Classes
         {
             //Initialize the settings dictionary
             settings = new Dictionary<CyveLiaSettingsLine, string>();
-            foreach (CyveLiaSettingsLine fssl in Enum.GetValues(typeof(CyveLiaSettingsLine)))
+            foreach (CyveLiaSettingsLine line in Enum.GetValues(typeof(CyveLiaSettingsLine)))
             {
-                settings.Add(fssl, null);
+                settings.Add(line, null);
             }
         }
 

@@ -189,7 +189,7 @@ namespace MELDEMEX.Classes
         {
             IntPtr result;
             if (UnmanagedMethods.SendMessageTimeout(
-                (IntPtr)hwnd,
+                hwnd,
                 UnmanagedMethods.WM_NULL,
                 IntPtr.Zero,
                 IntPtr.Zero,
@@ -217,7 +217,7 @@ namespace MELDEMEX.Classes
             StringBuilder name = new StringBuilder(100);
             // A return of zero means failure, and gives an empty name. Names longer than the
             // buffer are truncated at 100.
-            if ((IntPtr)UnmanagedMethods.GetClassName(hWnd, name, 100) != IntPtr.Zero)
+            if (UnmanagedMethods.GetClassName(hWnd, name, name.Capacity) != 0)
                 return name.ToString();
             return String.Empty;
         }

@@ -21,14 +21,14 @@ namespace MELDEMEX.Classes
         }
         public String DNSListToString()
         {
-            String rll = "";
+            String list = "";
             foreach (string item in DNS_Server_List)
             {
                 // Every item is followed by a space, so a non-empty list ends with a trailing
                 // space.
-                rll += item + " ";
+                list += item + " ";
             }
-            return rll;
+            return list;
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace MELDEMEX.Tools
             try
             {
                 // build a list of directories to try
-                List<string> DispatcherList = new List<string>();
+                List<string> dispatcherFiles = new List<string>();
                 // A failed version read falls back to 2009.4, which lands in the final else branch
                 // here.
                 if (GetBaseVersion() >= new Version("2010.1"))
@@ -25,20 +25,20 @@ namespace MELDEMEX.Tools
                     // CacheDir is optional, but CyveLiaDir is not checked; a missing key throws
                     // and the outer catch returns false.
                     if (Program.Variables.ContainsKey("CacheDir"))
-                        DispatcherList.Add(Path.Combine(Path.Combine(Program.Variables["CacheDir"], "OnlineConfig"), "Dispatcher.cfg"));
-                    DispatcherList.Add(Path.Combine(Path.Combine(Path.Combine(Program.Variables["CyveLiaDir"], "CACHE"), "OnlineConfig"), "Dispatcher.cfg"));
+                        dispatcherFiles.Add(Path.Combine(Path.Combine(Program.Variables["CacheDir"], "OnlineConfig"), "Dispatcher.cfg"));
+                    dispatcherFiles.Add(Path.Combine(Path.Combine(Path.Combine(Program.Variables["CyveLiaDir"], "CACHE"), "OnlineConfig"), "Dispatcher.cfg"));
                 }
                 else if (GetBaseVersion() < new Version("2009.4"))
                 {
-                    DispatcherList.Add(Path.Combine(Program.Variables["MarqueeCacheDir"], "Dispatcher.cfg"));
+                    dispatcherFiles.Add(Path.Combine(Program.Variables["MarqueeCacheDir"], "Dispatcher.cfg"));
                 }
                 else
                 {
-                    DispatcherList.Add(Path.Combine(Path.Combine(Program.Variables["CyveLiaDir"], "OnlineConfig"), "Dispatcher.cfg"));
+                    dispatcherFiles.Add(Path.Combine(Path.Combine(Program.Variables["CyveLiaDir"], "OnlineConfig"), "Dispatcher.cfg"));
                 }
 
                 bool written = false;
-                foreach (string path in DispatcherList)
+                foreach (string path in dispatcherFiles)
                     written = written || resetDispatcherHelper(path);
 
                 if (!written) { return false; }

@@ -94,15 +94,15 @@ namespace MELDEMEX.Tools
 
         public static Result ResetSettings(RichTextLogger logger)
         {
-            Dictionary<string, string> relentlessProcesses = new Dictionary<string, string>();
+            Dictionary<string, string> prohibitedProcesses = new Dictionary<string, string>();
             // From base version 2009.4 on, the process to wait for is named "CyveLia" instead of
             // "Marquee". The dictionary key stays "Marquee" either way.
             if (CyveLiaClientTools.GetBaseVersion() >= new Version("2009.4"))
-                relentlessProcesses.Add("Marquee", "CyveLia");
+                prohibitedProcesses.Add("Marquee", "CyveLia");
             else
-                relentlessProcesses.Add("Marquee", "Marquee");
+                prohibitedProcesses.Add("Marquee", "Marquee");
 
-            Result result = WindowsTools.WaitForProhibitedProcess(logger, relentlessProcesses);
+            Result result = WindowsTools.WaitForProhibitedProcess(logger, prohibitedProcesses);
             // A null result from the wait is passed back as is, so callers must handle a null
             // Result as well as a failed one.
             if (result == null || !result.Success)

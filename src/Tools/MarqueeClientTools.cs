@@ -72,9 +72,9 @@ namespace MELDEMEX.Tools
                         {
                             clientCoefficient = Convert.ToInt32(node["ClientCoefficient"].InnerText);
                         }
-                        MELDEMEX.Classes.MarqueeServer dispatcher = new MELDEMEX.Classes.MarqueeServer(ip, name, Convert.ToInt32(port), coefficient, clientCoefficient);
-                        Program.MarqueeServers.Add(dispatcher);
-                        logger.Info(dispatcher.ToString(), true, MELDEMEX.Core.TextPosition.Left);
+                        MELDEMEX.Classes.MarqueeServer server = new MELDEMEX.Classes.MarqueeServer(ip, name, Convert.ToInt32(port), coefficient, clientCoefficient);
+                        Program.MarqueeServers.Add(server);
+                        logger.Info(server.ToString(), true, MELDEMEX.Core.TextPosition.Left);
                     }
                     return new System.Collections.ArrayList() { true, true, msg };
 

@@ -180,8 +180,8 @@ namespace MELDEMEX.Tools
             DateTime fileTime = DateTime.Now;
             // "HH" is the 24-hour clock, so 14:05 gives "yyyyMMdd-1405". Two runs within the same
             // minute share this cache folder.
-            string folderTime2 = fileTime.ToString("yyyyMMdd-HHmm");
-            templatesInCacheDir = System.IO.Path.Combine(templatesInCacheDir, folderTime2);
+            string cacheFolderTime = fileTime.ToString("yyyyMMdd-HHmm");
+            templatesInCacheDir = System.IO.Path.Combine(templatesInCacheDir, cacheFolderTime);
             if (!System.IO.Directory.Exists(templatesInCacheDir))
                 System.IO.Directory.CreateDirectory(templatesInCacheDir);
 
@@ -301,8 +301,8 @@ namespace MELDEMEX.Tools
                             string message = "Removing Book.xlt and Sheet.xlt from " + xlstartFolderName;
                             logger.Info(message);
 
-                            string backupFolderName2 = System.IO.Path.Combine(backupFolderName, @"XLSTART");
-                            System.IO.Directory.CreateDirectory(backupFolderName2);
+                            string xlstartBackupFolderName = System.IO.Path.Combine(backupFolderName, @"XLSTART");
+                            System.IO.Directory.CreateDirectory(xlstartBackupFolderName);
 
                             List<String> filesToBackup = new List<String>();
                             // Book.xlt and Sheet.xlt are looked up by exact name. File.Exists is
@@ -318,9 +318,9 @@ namespace MELDEMEX.Tools
                                 {
                                     foundXLTFile = true;
                                     FileInfo fileInfo = new FileInfo(file);
-                                    System.IO.File.Delete(System.IO.Path.Combine(backupFolderName2, fileInfo.Name));
-                                    System.IO.File.Move(System.IO.Path.Combine(xlstartFolderName, fileInfo.Name), System.IO.Path.Combine(backupFolderName2, fileInfo.Name));
-                                    logger.Success("Moved " + fileInfo.Name + " to " + backupFolderName2, true, TextPosition.Left);
+                                    System.IO.File.Delete(System.IO.Path.Combine(xlstartBackupFolderName, fileInfo.Name));
+                                    System.IO.File.Move(System.IO.Path.Combine(xlstartFolderName, fileInfo.Name), System.IO.Path.Combine(xlstartBackupFolderName, fileInfo.Name));
+                                    logger.Success("Moved " + fileInfo.Name + " to " + xlstartBackupFolderName, true, TextPosition.Left);
                                     success = true;
                                 }
                             }
@@ -708,8 +708,8 @@ namespace MELDEMEX.Tools
                     // The machine-wide Excel key for OfficeAddin.1 is read without a version
                     // number. If it holds a LoadBehavior, the two older CyveLia add-in keys are
                     // removed as superseded.
-                    string keyName1 = "HKLM\\SOFTWARE\\Microsoft\\Office\\Excel\\Addins\\CyveLia.OfficeAddin.1";
-                    string loadBehavior = RegistryTools.GetValue(keyName1, "LoadBehavior");
+                    string officeAddinKeyName = "HKLM\\SOFTWARE\\Microsoft\\Office\\Excel\\Addins\\CyveLia.OfficeAddin.1";
+                    string loadBehavior = RegistryTools.GetValue(officeAddinKeyName, "LoadBehavior");
                     if (loadBehavior != null)
                     {
                         result = CheckCyveLiaCOMAddins_Clean(logger, "Excel", "CyveLia.apwAddin.1", "Legacy APW COM Add-in", "[CyveLia.OfficeAddin.1] was found [CyveLia 2007.1A +]") && result;

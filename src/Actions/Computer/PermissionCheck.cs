@@ -55,14 +55,14 @@ namespace MELDEMEX.Actions.Computer
             // empty heading but is still looked up in Program.PermissionChecks.
             foreach (ItemTypes type in Enum.GetValues(typeof(ItemTypes)))
             {
-                string t = "";
+                string heading = "";
                 switch (type)
                 {
-                    case ItemTypes.folder: t = "Directory"; break;
-                    case ItemTypes.file: t = "File"; break;
+                    case ItemTypes.folder: heading = "Directory"; break;
+                    case ItemTypes.file: heading = "File"; break;
                 }
 
-                string typeString = Environment.NewLine + t;
+                string typeString = Environment.NewLine + heading;
                 RichLogger.Bold(typeString, true, TextPosition.Left);
                 foreach (PermissionCheckItem item in Program.PermissionChecks[type])
                 {
@@ -149,7 +149,7 @@ namespace MELDEMEX.Actions.Computer
                         if (!item.CheckAccess())
                         {
                             access = false;
-                            typeString = string.Format(" (Need: ");
+                            typeString = " (Need: ";
                             foreach (FileSystemRights r in item.AccessRequirements)
                             {
                                 typeString += r + ", ";
@@ -162,7 +162,7 @@ namespace MELDEMEX.Actions.Computer
                         if (item.ItemType == ItemTypes.file && item.IsReadOnly())
                         {
                             access = false;
-                            typeString = string.Format(" (Uncheck Read-Only) ");                         
+                            typeString = " (Uncheck Read-Only) ";                         
                             RichLogger.Info(typeString, false, TextPosition.Left);
                         }
 

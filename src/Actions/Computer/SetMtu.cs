@@ -26,9 +26,9 @@ namespace MELDEMEX.Actions.Computer
                 {
                     foreach (string guid in interfaces.GetSubKeyNames())
                     {
-                        using (RegistryKey Key = interfaces.OpenSubKey(guid))
+                        using (RegistryKey key = interfaces.OpenSubKey(guid))
                         {
-                            if (Key == null || Key.GetValue("MTU") == null)
+                            if (key == null || key.GetValue("MTU") == null)
                             {
                                 // An interface without an MTU value uses the 1500 default, which
                                 // counts only when lower than the values seen before.
@@ -39,7 +39,7 @@ namespace MELDEMEX.Actions.Computer
                             }
                             else
                             {
-                                int curMtu = int.Parse(Key.GetValue("MTU").ToString());
+                                int curMtu = int.Parse(key.GetValue("MTU").ToString());
                                 if (curMtu < lowestMtu)
                                 {
                                     lowestMtu = curMtu;
@@ -104,9 +104,9 @@ namespace MELDEMEX.Actions.Computer
             {
                 foreach (string guid in interfaces.GetSubKeyNames())
                 {
-                    using (RegistryKey Key = interfaces.OpenSubKey(guid, true))
+                    using (RegistryKey key = interfaces.OpenSubKey(guid, true))
                     {
-                        RegistryTools.SetValue(RichLogger, Key, "MTU", size, RegistryValueKind.DWord);
+                        RegistryTools.SetValue(RichLogger, key, "MTU", size, RegistryValueKind.DWord);
                     }
                 }
             }

@@ -433,14 +433,14 @@ namespace MELDEMEX.Actions.Connectivity
                     res = (HttpWebResponse) req.GetResponse();
                     rd = new StreamReader(res.GetResponseStream());
                     RichLogger.Success("Connection Successful", true, TextPosition.Right);
-                    List<Module> liModule = ParseJSON(rd.ReadToEnd());
-                    foreach (var a in liModule)
+                    List<Module> modules = ParseJSON(rd.ReadToEnd());
+                    foreach (var module in modules)
                     {
                         // Modules from both dispatcher pages are merged without duplicates.
                         // Whether two modules count as the same depends on Module's equality.
-                        if (!moduleList.Contains(a))
+                        if (!moduleList.Contains(module))
                         {
-                            moduleList.Add(a);
+                            moduleList.Add(module);
                         }
                     }
                 }
@@ -497,13 +497,13 @@ namespace MELDEMEX.Actions.Connectivity
                         if (MELDEMEXTools.TestConnection(serverip, module.Port))
                         {
                             int len = 0;
-                            string message1 = "Connection Successful";
+                            string message = "Connection Successful";
                             // Right-aligns the status word to column 120 after the current line.
                             // For example, an 80-character line pads the status to 40 characters,
                             // and a line of 120 characters or more gets no padding.
                             len = (text.Length <= 120) ? 120 - text.Length : 0;
-                            message1 = message1.PadLeft(len);
-                            RichLogger.Success(message1, true, TextPosition.Right);
+                            message = message.PadLeft(len);
+                            RichLogger.Success(message, true, TextPosition.Right);
                         }
                         else
                         {
@@ -566,9 +566,9 @@ namespace MELDEMEX.Actions.Connectivity
                     len = (text.Length <= 120) ? 120 - text.Length : 0;
                     if (MELDEMEXTools.TestConnection(dnsServer, module.Port))
                     {
-                        string message1 = "Connection Successful";
-                        message1 = message1.PadLeft(len);
-                        RichLogger.Success(message1, true, TextPosition.Right);
+                        string message = "Connection Successful";
+                        message = message.PadLeft(len);
+                        RichLogger.Success(message, true, TextPosition.Right);
                     }
                     else
                     {
@@ -599,23 +599,23 @@ namespace MELDEMEX.Actions.Connectivity
             // gate the Marquee test, and the status message sits in slot 2. When both flags are
             // true, MarqueeServerTestWork inserts its own flag at slot 2, pushing the message to
             // slot 3, so the list grows from 3 to 4 entries.
-            var resultps = MarqueeClientTools.GetServers(Background, Dispatcher.Test(Background, RichLogger));          
-            MarqueeServerTestWork(resultps);
+            var serverResults = MarqueeClientTools.GetServers(Background, Dispatcher.Test(Background, RichLogger));          
+            MarqueeServerTestWork(serverResults);
             Background.ReportProgress(95);
             bool result;
             object message;
             // A count of 3 means the Marquee test did not run, so the message is still in slot 2.
             // A count of 4 means the Marquee flag is in slot 2 and the rewritten message is in
             // slot 3, and both flags must be true.
-            if (resultps.Count == 3)
+            if (serverResults.Count == 3)
             {
-                result = (bool) resultps[1];
-                message = resultps[2];
+                result = (bool) serverResults[1];
+                message = serverResults[2];
             }
             else
             {
-                result = (bool) resultps[1] && (bool) resultps[2];
-                message = resultps[3];
+                result = (bool) serverResults[1] && (bool) serverResults[2];
+                message = serverResults[3];
             }
             var resultArray = new ArrayList {result, message};
             return resultArray;
@@ -633,7 +633,7 @@ namespace MELDEMEX.Actions.Connectivity
                 text = "Checking connectivity to the CyveLia " + MELDEMEXTools.GetLocaleString("MarqueeAdjective") +
                        " Servers:";
                 RichLogger.Bold(text);
-                bool result2 = false;
+                bool marqueeConnected = false;
                 Background.ReportProgress(85);
                 foreach (MarqueeServer server in Program.MarqueeServers)
                 {
@@ -648,9 +648,9 @@ namespace MELDEMEX.Actions.Connectivity
                     }
                     text = text + server.ServerName;
                     RichLogger.Info(text);
-                    if (TDT_PortPathTools.ConnectIP(server.ServerIP, Convert.ToInt32(server.ServerPort)))
+                    if (TDT_PortPathTools.ConnectIP(server.ServerIP, server.ServerPort))
                     {
-                        result2 = true;
+                        marqueeConnected = true;
                         RichLogger.Success("Connection Successful", true,TextPosition.Right);
                     }
                     else
@@ -659,7 +659,7 @@ namespace MELDEMEX.Actions.Connectivity
                     }
                 }
                 Background.ReportProgress(90);
-                if (result2)
+                if (marqueeConnected)
                 {
                     // Insert, rather than set, shifts the old message from slot 2 to slot 3, and
                     // the next line overwrites it. CentralDispatcherTestWork reads the list by its
@@ -683,7 +683,7 @@ namespace MELDEMEX.Actions.Connectivity
             // The response is split into objects at "},{" boundaries, allowing at most one
             // whitespace character on each side of the comma. Each piece is then searched for the
             // fields on its own.
-            string[] strsplit = System.Text.RegularExpressions.Regex.Split(JSONString, "}\\s?,\\s?{");
+            string[] strsplit = Regex.Split(JSONString, "}\\s?,\\s?{");
             foreach (var item in strsplit)
             {
                 try

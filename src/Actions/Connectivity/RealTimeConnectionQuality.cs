@@ -236,15 +236,14 @@ namespace MELDEMEX.Actions.Connectivity
             }
             else
             {
-                var results = (ArrayList) e.Result;
-                var count = (int) results[0];
-                var duration = (TimeSpan) results[2];
+                var count = (int) arrayList[0];
+                var duration = (TimeSpan) arrayList[2];
                 var secs = duration.TotalSeconds;
                 // Converts bytes to megabits per second using 1048576 bits per megabit, so
                 // 10485760 bytes in 10 s gives 83886080 bits / 10 / 1048576 = 8 Mbps.
-                var C1 = ((double) count * 8) / secs / 1048576;
+                var megabitsPerSecond = ((double) count * 8) / secs / 1048576;
                 richLogger.Bold("Done streaming data");
-                richLogger.Info("Download rate: " + Math.Round(C1, 2, MidpointRounding.AwayFromZero) + " Mbps");
+                richLogger.Info("Download rate: " + Math.Round(megabitsPerSecond, 2, MidpointRounding.AwayFromZero) + " Mbps");
             }
 
             _signal.Set();

@@ -67,7 +67,7 @@ namespace MELDEMEX.Actions.CyveLia {
             try {
                 // check for protected windows folders
                 if(WindowsTools.IsProtectedDirectory(RichLogger, path)) {
-                    RichLogger.Warn(string.Format("Protected folder: Skipping!"), true);
+                    RichLogger.Warn("Protected folder: Skipping!", true);
                     return false;
                 }
                 // delete

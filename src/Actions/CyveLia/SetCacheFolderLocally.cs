@@ -186,7 +186,6 @@ namespace MELDEMEX.Actions.CyveLia
                 Result.Success = true;
             }else if((SetCacheFolderLocallyResult)e.Result == SetCacheFolderLocallyResult.ALREADY_LOCAL) {
 
-                string fdsw32Path = Path.Combine(Program.Variables["CyveLiaDir"], Application.ProductName);
                 Invoker.Alert("CyveLia User Data directory is already configured locally.  CyveLia CACHE directory has not been configured", "CyveLia CACHE has not been configured", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 Result.Status = "Already Local";
                 Result.Success = true;
@@ -231,7 +230,7 @@ namespace MELDEMEX.Actions.CyveLia
             if (!popupOpen) {
                 Bar.Value = 100;
                 // The action's Result travels to the caller as the event's Result.
-                RunWorkerCompletedEventArgs args = new RunWorkerCompletedEventArgs((object)Result, e.Error, e.Cancelled);
+                RunWorkerCompletedEventArgs args = new RunWorkerCompletedEventArgs(Result, e.Error, e.Cancelled);
                 completedAction(this, args);
             }
         }

@@ -39,8 +39,8 @@ namespace MELDEMEX.Actions.Form
             RichLogger.Info("Attempting to read and zip log file...", true, TextPosition.Left);
             bool success = false;
             // The archive lives only in memory and touches disk only in the desktop fallback.
-            MemoryStream fs = new MemoryStream();
-            ZipFile zip = new ZipFile(fs);
+            MemoryStream zipStream = new MemoryStream();
+            ZipFile zip = new ZipFile(zipStream);
 
 
             //Makes 3 attempts to read and zip the log file
@@ -126,7 +126,7 @@ namespace MELDEMEX.Actions.Form
                 //Attempt to save zip file
                 try
                 {
-                    // Writes the archive into fs, leaving the stream positioned at its end.
+                    // Writes the archive into zipStream, leaving the stream positioned at its end.
                     zip.Save();
                 }
                 catch
@@ -140,7 +140,7 @@ namespace MELDEMEX.Actions.Form
                 }
                 
                 //Stream to upload
-                fs.Position = 0;
+                zipStream.Position = 0;
 
 
                 // Attempt to upload zipped logfile to CyveLia
@@ -158,8 +158,8 @@ namespace MELDEMEX.Actions.Form
                     string message = "Attempting to upload log file to CyveLia...";
                     RichLogger.Info(message, true, TextPosition.Left);
 
-                    string temp = "CyveLia_Troubleshooting_Log.zip";
-                    string data = MELDEMEXTools.UploadFileStream(fs, temp, Program.Variables["server"], "file", "application/zip", nvc, cookies);
+                    string zipName = "CyveLia_Troubleshooting_Log.zip";
+                    string data = MELDEMEXTools.UploadFileStream(zipStream, zipName, Program.Variables["server"], "file", "application/zip", nvc, cookies);
 
                     Dictionary<string, string> retVal = new Dictionary<string, string>();
                     // The reply is expected as "key=value;key=value", e.g. "status=1;message=OK".
@@ -191,14 +191,14 @@ namespace MELDEMEX.Actions.Form
                         RichLogger.Info("Attempting to save zipped log file to desktop...", true, TextPosition.Left);
                         // Saved under the same name used for the upload. An existing file with
                         // that name is replaced.
-                        string savePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), temp);
+                        string savePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), zipName);
                         try
                         {
                             using (FileStream file = new FileStream(savePath, FileMode.Create, System.IO.FileAccess.Write))
                             {
                                 // WriteTo copies the whole buffer whatever the current Position
                                 // is.
-                                fs.WriteTo(file);
+                                zipStream.WriteTo(file);
                                 message = "Saved log file to desktop.";
                                 RichLogger.Success(message, true, TextPosition.Right);
                                 result.Status = message;
@@ -237,9 +237,9 @@ namespace MELDEMEX.Actions.Form
                 {
                     zip.Dispose();
                 }
-                if (fs != null)
+                if (zipStream != null)
                 {
-                    fs.Dispose();
+                    zipStream.Dispose();
                 }
             }
         }

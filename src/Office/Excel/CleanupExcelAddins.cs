@@ -880,30 +880,30 @@ namespace MELDEMEX.Office.Excel
 
             List<IntegrityCheckforDownloading_Struct> excelIntegrityCheckforDownloading_Structs = new List<IntegrityCheckforDownloading_Struct>();
 
-            IntegrityCheckforDownloading_Struct excle2010 = new IntegrityCheckforDownloading_Struct("Excel 2010");
-            excle2010.regEntries.Add(excel2010RegsPath + "1.7");
-            excle2010.regEntries.Add(excel2010RegsPath2 + "2.5");
-            excelIntegrityCheckforDownloading_Structs.Add(excle2010);
+            IntegrityCheckforDownloading_Struct excel2010 = new IntegrityCheckforDownloading_Struct("Excel 2010");
+            excel2010.regEntries.Add(excel2010RegsPath + "1.7");
+            excel2010.regEntries.Add(excel2010RegsPath2 + "2.5");
+            excelIntegrityCheckforDownloading_Structs.Add(excel2010);
 
-            IntegrityCheckforDownloading_Struct excle2007 = new IntegrityCheckforDownloading_Struct("Excel 2007");
-            excle2007.regEntries.Add(excel2010RegsPath + "1.6");
-            excle2007.regEntries.Add(excel2010RegsPath2 + "2.4");
-            excelIntegrityCheckforDownloading_Structs.Add(excle2007);
+            IntegrityCheckforDownloading_Struct excel2007 = new IntegrityCheckforDownloading_Struct("Excel 2007");
+            excel2007.regEntries.Add(excel2010RegsPath + "1.6");
+            excel2007.regEntries.Add(excel2010RegsPath2 + "2.4");
+            excelIntegrityCheckforDownloading_Structs.Add(excel2007);
 
-            IntegrityCheckforDownloading_Struct excle2003 = new IntegrityCheckforDownloading_Struct("Excel 2003");
-            excle2003.regEntries.Add(excel2010RegsPath + "1.5");
-            excle2003.regEntries.Add(excel2010RegsPath2 + "2.3");
-            excelIntegrityCheckforDownloading_Structs.Add(excle2003);
+            IntegrityCheckforDownloading_Struct excel2003 = new IntegrityCheckforDownloading_Struct("Excel 2003");
+            excel2003.regEntries.Add(excel2010RegsPath + "1.5");
+            excel2003.regEntries.Add(excel2010RegsPath2 + "2.3");
+            excelIntegrityCheckforDownloading_Structs.Add(excel2003);
 
-            IntegrityCheckforDownloading_Struct excle2002 = new IntegrityCheckforDownloading_Struct("Excel 2002");
-            excle2002.regEntries.Add(excel2010RegsPath + "1.4");
-            excle2002.regEntries.Add(excel2010RegsPath2 + "2.2");
-            excelIntegrityCheckforDownloading_Structs.Add(excle2002);
+            IntegrityCheckforDownloading_Struct excel2002 = new IntegrityCheckforDownloading_Struct("Excel 2002");
+            excel2002.regEntries.Add(excel2010RegsPath + "1.4");
+            excel2002.regEntries.Add(excel2010RegsPath2 + "2.2");
+            excelIntegrityCheckforDownloading_Structs.Add(excel2002);
 
-            IntegrityCheckforDownloading_Struct excle2000 = new IntegrityCheckforDownloading_Struct("Excel 2000");
-            excle2000.regEntries.Add(excel2010RegsPath + "1.3");
-            excle2000.regEntries.Add(excel2010RegsPath2 + "2.1");
-            excelIntegrityCheckforDownloading_Structs.Add(excle2000);
+            IntegrityCheckforDownloading_Struct excel2000 = new IntegrityCheckforDownloading_Struct("Excel 2000");
+            excel2000.regEntries.Add(excel2010RegsPath + "1.3");
+            excel2000.regEntries.Add(excel2010RegsPath2 + "2.1");
+            excelIntegrityCheckforDownloading_Structs.Add(excel2000);
 
             foreach(IntegrityCheckforDownloading_Struct ExStruct in excelIntegrityCheckforDownloading_Structs){
                 // GetPath's value is concatenated, not combined, so this relies on the stored
@@ -1151,7 +1151,7 @@ namespace MELDEMEX.Office.Excel
         /// Only logs whether the Office 2007 interop package is present; no registry changes are
         /// made.
         /// </summary>
-        private static void CheckOffice007PrimaryInteropAssemblies(RichTextLogger logger)
+        private static void CheckOffice2007PrimaryInteropAssemblies(RichTextLogger logger)
         {
             string excelPath = Path.Combine(GetPath("Excel 2007"), OfficeTools.ExeFileNames[OfficeTools.Apps.Excel]);
 

@@ -161,12 +161,12 @@ namespace MELDEMEX.Actions.Office.Outlook
 
             foreach (var kv in allAppToCheck)
             {
-                string exePath = string.Format(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\{0}", kv.Value);
+                string keyPath = string.Format(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\{0}", kv.Value);
                 // An empty value name reads the key's default value, which holds the executable's
                 // full path.
-                string valueName = RegistryTools.GetValue(exePath, "");
+                string path = RegistryTools.GetValue(keyPath, "");
                 
-                if (valueName == null)
+                if (path == null)
                 {
                     res =  false;
                     logger.Warn("Did NOT find default version of " + kv.Key + " [" + kv.Value + "]", true, TextPosition.Right);
@@ -178,7 +178,7 @@ namespace MELDEMEX.Actions.Office.Outlook
                 else
                 {
                     logger.Success("Found default version of " + kv.Key + " [" + kv.Value + "] at:", true, TextPosition.Right);
-                    logger.Success("Path: " + valueName, true, TextPosition.Right);
+                    logger.Success("Path: " + path, true, TextPosition.Right);
                 }
             }
 

@@ -329,11 +329,11 @@ namespace MELDEMEX.Actions.Office.PowerPoint
             string endValue = @"Legacy DealMaven";
             string baseRegKey = @"HKEY_LOCAL_MACHINE";
             string regKey = beginKey + @"\" + beginValue;
-            string[] subKeys = Tools.RegistryTools.GetValueNames(regKey);
+            string[] valueNames = Tools.RegistryTools.GetValueNames(regKey);
 
             // A null list of value names is taken to mean the key is absent, so nothing is
             // deleted.
-            if (subKeys != null)
+            if (valueNames != null)
             {
                 logger.Warn(String.Format("Found {0} PowerPoint {1} Add-in [{2}].", endValue, officeYear, beginValue), true, TextPosition.Right);
                 logger.Warn(String.Format("Deleting {0} PowerPoint {1} Add-in [{2}] because [ALVATEC DM PresLink] was found [CyveLia 2008.5A +].", endValue, officeYear, beginValue), true, TextPosition.Right);
