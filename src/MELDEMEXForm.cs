@@ -829,7 +829,7 @@ namespace MELDEMEX
                 tvActions.Nodes.Clear();
                 // The first time the text contains "hidden", the section node is appended to
                 // InitialTree; later times show the same node.
-                obfuscateResetOnlineComponents();
+                showHiddenSection();
                 tvActions.EndUpdate();
                 return;
             }
@@ -881,7 +881,7 @@ namespace MELDEMEX
         /// Builds a "Hidden" section holding one reset action and appends it to InitialTree, so
         /// runs and "uncheck all" include it from then on. Once built, it is shown again.
         /// </summary>
-        private void obfuscateResetOnlineComponents()
+        private void showHiddenSection()
         {
             TreeNode built = Array.Find(InitialTree, n => n.Text == "Hidden");
             if (built != null)
@@ -889,20 +889,19 @@ namespace MELDEMEX
                 tvActions.Nodes.Add(built);
                 return;
             }
-            TreeNode LockBoxNode = tvActions.Nodes.Add("Hidden");
+            TreeNode HiddenNode = tvActions.Nodes.Add("Hidden");
 
             MELDEMEX.Actions.CyveLia.ResetOnlineComponents ResetOnlineComp = new MELDEMEX.Actions.CyveLia.ResetOnlineComponents();
             ResetOnlineComp.CompletedAction += new ActionBase.CompletedActionHandler(actionCompleted);
             ActionWrapper wrapper = new ActionWrapper();
             wrapper.Add(ResetOnlineComp);
-            TreeNode actionNode = LockBoxNode.Nodes.Add(ResetOnlineComp.Name, ResetOnlineComp.Name);
+            TreeNode actionNode = HiddenNode.Nodes.Add(ResetOnlineComp.Name, ResetOnlineComp.Name);
             actionNode.Tag = wrapper;
 
             TreeNode[] tempNodes = new TreeNode[InitialTree.Length + 1];
             InitialTree.CopyTo(tempNodes, 0);
-            tempNodes[InitialTree.Length] = LockBoxNode;
-            InitialTree = new TreeNode[tempNodes.Length];
-            tempNodes.CopyTo(InitialTree, 0);
+            tempNodes[InitialTree.Length] = HiddenNode;
+            InitialTree = tempNodes;
         }
 
         /// <summary>
@@ -932,10 +931,10 @@ namespace MELDEMEX
                     }
                 }
 
-                string[] valueNames2 = RegistryTools.GetValueNames(@"HKLM\SOFTWARE\CyveLia\File Locations");
-                if (valueNames2 != null)
+                string[] machineValueNames = RegistryTools.GetValueNames(@"HKLM\SOFTWARE\CyveLia\File Locations");
+                if (machineValueNames != null)
                 {
-                    foreach (string valueName in valueNames2)
+                    foreach (string valueName in machineValueNames)
                     {
                         if (valueName != "" && !Program.Variables.ContainsKey(valueName))
                         {
@@ -982,7 +981,7 @@ namespace MELDEMEX
                         }
                         else
                         {
-                            Program.Variables["logFile"] = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData); ;
+                            Program.Variables["logFile"] = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                         }
                     }
                 }
@@ -1499,7 +1498,7 @@ namespace MELDEMEX
             applyButtonStyle(btnRunSelected, null, null);
         }
 
-        private void pictureBox1_Click(object sender, EventArgs e)
+        private void imgHelp_Click(object sender, EventArgs e)
         {
             DisplayReadMe();        
         }
@@ -2008,7 +2007,7 @@ namespace MELDEMEX
             this.imgHelp.SizeMode = System.Windows.Forms.PictureBoxSizeMode.StretchImage;
             this.imgHelp.TabIndex = 6;
             this.imgHelp.TabStop = false;
-            this.imgHelp.Click += new System.EventHandler(this.pictureBox1_Click);
+            this.imgHelp.Click += new System.EventHandler(this.imgHelp_Click);
             // 
             // MELDEMEXForm
             // 

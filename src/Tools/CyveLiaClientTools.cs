@@ -105,7 +105,7 @@ namespace MELDEMEX.Tools
                 }
                 else
                 {
-                    settings_files.Add(Path.Combine(Program.Variables["MarqueeCacheDir"], "MarqueeSettings.ini")); ;
+                    settings_files.Add(Path.Combine(Program.Variables["MarqueeCacheDir"], "MarqueeSettings.ini"));
                 }
 
                 foreach (string path in settings_files)
