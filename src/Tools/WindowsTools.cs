@@ -232,8 +232,8 @@ namespace MELDEMEX.Tools
         public static string GetDirOutput(string path)
         {
             // Quotes are stripped so the path cannot close the quoting passed to cmd.
-            string CMD = string.Format(@"dir /a ""{0}""", (path ?? String.Empty).Replace("\"", String.Empty));
-            string output = ExecuteShellCommand(CMD);
+            string command = string.Format(@"dir /a ""{0}""", (path ?? String.Empty).Replace("\"", String.Empty));
+            string output = ExecuteShellCommand(command);
 
             // Drops the volume label and serial lines from dir output.
             return Regex.Replace(output, @"Volume(.*?)\r\n", String.Empty);

@@ -35,9 +35,9 @@ namespace MELDEMEX.Actions.Connectivity
             // Only the first dispatcher is queried; an empty list throws here, outside the try.
             var dispatcher = dispatchers[0];
 
-            var ipAddress = Dns.GetHostEntry(Dns.GetHostName());
+            var hostEntry = Dns.GetHostEntry(Dns.GetHostName());
             // The first address of the local host is sent as the IP parameter.
-            var addr = ipAddress.AddressList[0];
+            var addr = hostEntry.AddressList[0];
             var myIP = addr.ToString();
             var CDReqStr = "RequestServerXML.aspx?UserName=" + Uri.EscapeDataString(Program.Variables["USERNAME"]) + "&SerialNo=" +
                            Uri.EscapeDataString(Program.Variables["SERIAL"]) + "&IP=" + myIP;

@@ -45,22 +45,22 @@ namespace MELDEMEX.Actions.CyveLia
         {
             // Waits for the client to close, then starts it with the optional Arguments.
             RichLogger.Bold("Attempting to Start " + MELDEMEXTools.GetLocaleString("MarqueeExe") + ".", true, TextPosition.Left);
-            Dictionary<string, string> ProhibitedCommands = new Dictionary<string, string>();
+            Dictionary<string, string> prohibitedProcesses = new Dictionary<string, string>();
 
             //Determines what needs to be closed before attempting to run
             if (CyveLiaClientTools.GetBaseVersion() >= new Version("2009.4"))
             {
                 // From base version 2009.4 onward, the process named "Marquee" is matched under
                 // the title "CyveLia".
-                ProhibitedCommands.Add("Marquee", "CyveLia");
+                prohibitedProcesses.Add("Marquee", "CyveLia");
             }
             else
             {
-                ProhibitedCommands.Add("Marquee", "Marquee");
+                prohibitedProcesses.Add("Marquee", "Marquee");
             }
 
             //Waits for marquee to close before attempting to start it again
-            Result waitForMarquee = WindowsTools.WaitForProhibitedProcess(ActionBase.RichLogger, ProhibitedCommands);
+            Result waitForMarquee = WindowsTools.WaitForProhibitedProcess(ActionBase.RichLogger, prohibitedProcesses);
 
             Background.ReportProgress(33);
             // A null or failed wait result is returned unchanged and the client is not started.

@@ -37,15 +37,15 @@ namespace MELDEMEX.Actions.CyveLia
         {
             // Restarts the client with "-senddiagnostic" so that it uploads its own report.
             RichLogger.Bold("Attempting to upload diagnostic.", true, TextPosition.Left);
-            Dictionary<string, string> ProhibitedCommands = new Dictionary<string, string>();
+            Dictionary<string, string> prohibitedProcesses = new Dictionary<string, string>();
 
             // Versions before 2010.5 fail at once, without waiting for any process.
             if (CyveLiaClientTools.GetBaseVersion() >= new Version("2010.5"))
             {
                 // Both the client and the Marquee process must be closed before the diagnostic
                 // run.
-                ProhibitedCommands.Add("fdsw32", "CyveLia for Windows");
-                ProhibitedCommands.Add("Marquee", "CyveLia");
+                prohibitedProcesses.Add("fdsw32", "CyveLia for Windows");
+                prohibitedProcesses.Add("Marquee", "CyveLia");
             }
             else
             {
@@ -58,7 +58,7 @@ namespace MELDEMEX.Actions.CyveLia
             }
 
             //Waits for the program to close before attempting to open it again.
-            Result waitResult = WindowsTools.WaitForProhibitedProcess(ActionBase.RichLogger, ProhibitedCommands);
+            Result waitResult = WindowsTools.WaitForProhibitedProcess(ActionBase.RichLogger, prohibitedProcesses);
 
             Background.ReportProgress(33);
             // A null or failed wait result is returned unchanged.

@@ -60,10 +60,10 @@ namespace MELDEMEX.Actions.Form
                 // Children are handled in document order, so the order of value, registry and
                 // MQUserName within a var decides which source wins.
                 XmlNode variables = node.SelectSingleNode("variables");
-                foreach (XmlNode var in variables.SelectNodes("var"))
+                foreach (XmlNode varNode in variables.SelectNodes("var"))
                 {
-                    string varName = var.Attributes["name"].Value;
-                    foreach (XmlNode child in var.ChildNodes)
+                    string varName = varNode.Attributes["name"].Value;
+                    foreach (XmlNode child in varNode.ChildNodes)
                     {
                         if (child.Name == "value")
                         {

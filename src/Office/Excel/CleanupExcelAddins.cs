@@ -54,12 +54,12 @@ namespace MELDEMEX.Office.Excel
         {
             bool UnAuthorizedAccessExceptionDetected = false;
             bool status = true;
-            Dictionary<string, string> appContains = new Dictionary<string, string>();
-            appContains.Add("EXCEL", "Microsoft Excel");
+            Dictionary<string, string> prohibitedProcesses = new Dictionary<string, string>();
+            prohibitedProcesses.Add("EXCEL", "Microsoft Excel");
 
             // Excel has to be closed before registry and file cleanup, otherwise it may hold or
             // rewrite the OPEN values and templates being changed.
-            Result res = WindowsTools.WaitForProhibitedProcess(RichLogger, appContains);
+            Result res = WindowsTools.WaitForProhibitedProcess(RichLogger, prohibitedProcesses);
 
             Background.ReportProgress(30);
             // A null result is treated like a failure and returned as is, so callers must accept a

@@ -34,18 +34,18 @@ namespace MELDEMEX.Actions.Office.PowerPoint
             string statusMessages = "";
             bool retVal = true;
 
-            Dictionary<string, string> dict = new Dictionary<string, string>() { {"POWERPNT" , "Microsoft PowerPoint"} };
+            Dictionary<string, string> prohibitedProcesses = new Dictionary<string, string>() { {"POWERPNT" , "Microsoft PowerPoint"} };
             // Must complete before anything in Office's settings is touched. Cleanup is not
             // attempted while POWERPNT may still be running.
-            Result r = Tools.WindowsTools.WaitForProhibitedProcess(RichLogger, dict);
+            Result waitResult = Tools.WindowsTools.WaitForProhibitedProcess(RichLogger, prohibitedProcesses);
             Background.ReportProgress(30);
 
             // A null result is treated as failure. Progress is jumped to 100 so the progress bar
             // is not left at 30.
-            if (r == null || !r.Success)
+            if (waitResult == null || !waitResult.Success)
             {
                 Background.ReportProgress(100);
-                return r;
+                return waitResult;
             }
 
             RichLogger.Bold("PowerPoint Application Data Directory Information", true, TextPosition.Left);

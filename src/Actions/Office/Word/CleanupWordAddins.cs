@@ -29,15 +29,15 @@ namespace MELDEMEX.Actions.Office.Word
             string statusMessages = "";
             bool retVal = true;
 
-            Dictionary<string, string> dict = new Dictionary<string, string>() { {"WINWORD" , "Microsoft Word"} };
+            Dictionary<string, string> prohibitedProcesses = new Dictionary<string, string>() { {"WINWORD" , "Microsoft Word"} };
             // WINWORD must be closed before disabled items or templates are changed.
-            Result r = Tools.WindowsTools.WaitForProhibitedProcess(RichLogger, dict);
+            Result waitResult = Tools.WindowsTools.WaitForProhibitedProcess(RichLogger, prohibitedProcesses);
             Background.ReportProgress(30);
 
-            if (r == null || !r.Success)
+            if (waitResult == null || !waitResult.Success)
             {
                 Background.ReportProgress(100);
-                return r;
+                return waitResult;
             }
 
             RichLogger.Bold("Word Application Data Directory Information", true, TextPosition.Left);
