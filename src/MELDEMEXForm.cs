@@ -898,10 +898,10 @@ namespace MELDEMEX
             TreeNode actionNode = HiddenNode.Nodes.Add(ResetOnlineComp.Name, ResetOnlineComp.Name);
             actionNode.Tag = wrapper;
 
-            TreeNode[] tempNodes = new TreeNode[InitialTree.Length + 1];
-            InitialTree.CopyTo(tempNodes, 0);
-            tempNodes[InitialTree.Length] = HiddenNode;
-            InitialTree = tempNodes;
+            TreeNode[] extendedTree = new TreeNode[InitialTree.Length + 1];
+            InitialTree.CopyTo(extendedTree, 0);
+            extendedTree[InitialTree.Length] = HiddenNode;
+            InitialTree = extendedTree;
         }
 
         /// <summary>
@@ -1554,9 +1554,7 @@ namespace MELDEMEX
         {
             string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             
-            ActionHistoryItem item = null;
-
-            item = new ActionHistoryItem
+            ActionHistoryItem item = new ActionHistoryItem
             {
                 User = Program.Variables["USERNAME"],
                 Serial = Program.Variables["SERIAL"],
